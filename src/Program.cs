@@ -351,7 +351,7 @@ internal static class Program
             try
             {
                 var result = Shows.Run(deck, new SlideShowController.RunOptions(
-                    Monitor: p["monitor"]?.GetValue<int>() ?? -1,
+                    MonitorEnumIndex: p["monitor"]?.GetValue<int>() ?? -1,
                     StartSlide: p["startSlide"]?.GetValue<int>() ?? 0,
                     UseTimings: (p["advanceMode"]?.GetValue<string>() ?? "manual") == "useTimings",
                     Loop: p["loop"]?.GetValue<bool>() ?? false,
@@ -518,7 +518,7 @@ internal static class Program
                 width: p["width"]?.GetValue<int>() ?? 480,
                 height: p["height"]?.GetValue<int>() ?? 270,
                 format: p["format"]?.GetValue<string>() ?? "png",
-                exePath: System.Environment.ProcessPath ?? "PPTBridge.exe",
+                workerExecutable: System.Environment.ProcessPath ?? "PPTBridge.exe",
                 useCache: p["useCache"]?.GetValue<bool>() ?? true);
             return new JsonObject
             {
@@ -842,7 +842,7 @@ internal static class Program
         if (!_helloDone && !allowedBeforeHello)
         {
             await Respond(id, new RpcException(ErrorCodes.NotReady.Name,
-                ErrorCodes.NotReady.Value, "Sidecar czeka na hello.", retriable: true));
+                ErrorCodes.NotReady.Value, "Sidecar czeka na hello.", retryable: true));
             return;
         }
 
@@ -863,6 +863,15 @@ internal static class Program
 
     internal static void RegisterDebugMethods(JsonRpcDispatcher methods, string? zmienna)
     {
+        // Tylko z ustawioną zmienną WELNEREX_DEBUG_STA: metoda zajmująca STA na "ms" milisekund
+        // (do sprawdzania kolejki STA i przeterminowania żądań).
+        if (string.IsNullOrEmpty(zmienna)) return;
+        methods.Register("debugBlockSta", ExecutionAffinity.SingleThreadedApartment, p =>
+        {
+            var ms = p["ms"]?.GetValue<int>() ?? 1000;
+            Thread.Sleep(ms);
+            return new JsonObject { ["blockedMs"] = ms };
+        });
     }
 
     private static void StartStraznikSta()

@@ -205,7 +205,7 @@ public sealed class InputThread : IDisposable
         // Blocks the hook callback for at most BudzetKorelacjiMs (3 ms) while it waits for a Raw
         // Input keydown of the same key; a null device means no match.
         var urzadzenie = _ring.WaitForMatch(virtualKey, _zegar.ElapsedMilliseconds,
-            BudzetKorelacjiMs, pollMs: 40);
+            BudzetKorelacjiMs, tolerancjaWsteczMs: 40);
         return _decider.Decide(virtualKey, injected: false, urzadzenie).Swallow;
     }
 

@@ -99,7 +99,7 @@ internal static class MediaWSlajdzie
         {
             throw new RpcException(ErrorCodes.InvalidParams.Name, ErrorCodes.InvalidParams.Value,
                 "Nieznana akcja mediów: " + akcja + ".",
-                extra: new JsonObject { ["action"] = akcja });
+                parameters: new JsonObject { ["action"] = akcja });
         }
 
         // Unlike OpiszStan, failures here propagate to the caller as errors.
@@ -112,7 +112,7 @@ internal static class MediaWSlajdzie
             {
                 throw new RpcException(ErrorCodes.NoMediaOnSlide.Name, ErrorCodes.NoMediaOnSlide.Value,
                     "Biezacy slajd decku " + deckId + " nie ma filmu.",
-                    extra: new JsonObject { ["deckId"] = deckId });
+                    parameters: new JsonObject { ["deckId"] = deckId });
             }
 
             // The name is copied into a local variable for the retry lambda.
@@ -123,7 +123,7 @@ internal static class MediaWSlajdzie
                 // bez playera nie ma sterowania
                 throw new RpcException(ErrorCodes.MediaNotControllable.Name, ErrorCodes.MediaNotControllable.Value,
                     "PowerPoint nie dal odtwarzacza dla ksztaltu '" + film + "'.",
-                    extra: new JsonObject { ["deckId"] = deckId, ["shapeName"] = film });
+                    parameters: new JsonObject { ["deckId"] = deckId, ["shapeName"] = film });
             }
 
             // Toggle is resolved from the state read just before, so playing becomes pause and

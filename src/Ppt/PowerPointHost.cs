@@ -32,7 +32,7 @@ internal sealed class PowerPointHost : IDisposable
     {
         if (_app is null || ProcessId is null) return;
         var liczbaOkienDokumentu = DocumentWindowCount();
-        if (FrameDecision.Decide(liczbaOkienDokumentu) == FrameAction.Nothing) return;
+        if (FrameDecision.Decide(liczbaOkienDokumentu) == FrameAction.NieRuszaj) return;
 
         int przypiete = _frameTamer.Tame(ProcessId.Value);
         if (przypiete > 0)

@@ -1,0 +1,10 @@
+#!/usr/bin/env bash
+# Builds everything for Windows (build-win.sh) and runs tests/PPTBridge.Tests under Xvfb against the Wine build.
+# Extra arguments go to dotnet test (e.g. --filter Name~Ping).
+set -euo pipefail
+root="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
+"$root/scripts/build-win.sh"
+export PPTBRIDGE_WIN_DIR="$root/.out/win" WINEPREFIX="$root/.out/wineprefix" WINEDEBUG=-all
+wineserver="$(command -v wineserver || echo /usr/lib/wine/wineserver)"
+trap '"$wineserver" -k 2>/dev/null || true' EXIT
+xvfb-run -a dotnet test "$root/tests/PPTBridge.Tests" "$@"

@@ -4,8 +4,9 @@
 set -euo pipefail
 root="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
 case "$(uname -m)" in aarch64|arm64) rid=win-arm64 ;; *) rid=win-x64 ;; esac
-out="$root/.out/win"
-export WINEPREFIX="$root/.out/wineprefix" WINEDEBUG=-all
+base="${PPTBRIDGE_OUT:-$root/.out}"   # another folder keeps a second build apart
+out="$base/win"
+export WINEPREFIX="$base/wineprefix" WINEDEBUG=-all
 wine="$(command -v wine64 || echo /usr/lib/wine/wine64)"
 wineserver="$(command -v wineserver || echo /usr/lib/wine/wineserver)"
 

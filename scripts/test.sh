@@ -4,7 +4,8 @@
 set -euo pipefail
 root="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
 "$root/scripts/build-win.sh"
-export PPTBRIDGE_WIN_DIR="$root/.out/win" WINEPREFIX="$root/.out/wineprefix" WINEDEBUG=-all
+base="${PPTBRIDGE_OUT:-$root/.out}"
+export PPTBRIDGE_WIN_DIR="$base/win" WINEPREFIX="$base/wineprefix" WINEDEBUG=-all
 wineserver="$(command -v wineserver || echo /usr/lib/wine/wineserver)"
 trap '"$wineserver" -k 2>/dev/null || true' EXIT
 xvfb-run -a dotnet test "$root/tests/PPTBridge.Tests" "$@"

@@ -58,6 +58,8 @@ internal sealed class KeyboardHookThread : IDisposable
         // profile or capture changes.
         if (_threadId == 0) return;
         Win32.PostThreadMessageW(_threadId, wanted ? WM_INSTALL : WM_REMOVE, IntPtr.Zero, IntPtr.Zero);
+        // Waits (at most 500 ms) for the hook thread to act, so Installed read right after reports this request.
+        SpinWait.SpinUntil(() => Installed == wanted, 500);
     }
 
     private void Loop(ManualResetEventSlim gotowe)

@@ -36,13 +36,13 @@ public sealed class JsonRpcDispatcher
             throw new RpcException(ErrorCodes.ParseError.Name, ErrorCodes.ParseError.Value, ex.Message);
         }
 
-        // A missing "jsonrpc" gives null and is rejected the same as a wrong version.
-        var jsonrpc = root["jsonrpc"]?.GetValue<string>();
+        // A missing or non-string "jsonrpc" gives null and is rejected the same as a wrong version.
+        var jsonrpc = root["jsonrpc"] is JsonValue jv && jv.TryGetValue<string>(out var j) ? j : null;
         if (jsonrpc != "2.0")
             throw new RpcException(ErrorCodes.InvalidRequest.Name, ErrorCodes.InvalidRequest.Value,
                 $"Oczekiwano jsonrpc=\"2.0\", otrzymano \"{jsonrpc}\".");
 
-        var method = root["method"]?.GetValue<string>();
+        var method = root["method"] is JsonValue mv && mv.TryGetValue<string>(out var m) ? m : null;
         if (string.IsNullOrEmpty(method))
             throw new RpcException(ErrorCodes.InvalidRequest.Name, ErrorCodes.InvalidRequest.Value,
                 "Brak pola \"method\".");

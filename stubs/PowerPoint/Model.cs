@@ -3,11 +3,10 @@ using System.Runtime.InteropServices;
 
 namespace PowerPointStandIn;
 
-// The object model reached through IDispatch, member names as PowerPoint's. Only what the bridge calls is here.
+// The object model reached through IDispatch (Dispatch.cs), member names as PowerPoint's. Only what the bridge calls is here.
 // Booleans are Office tri-states: -1 true, 0 false.
 
 /// <summary>PowerPoint.Application.</summary>
-[ComVisible(true), ClassInterface(ClassInterfaceType.AutoDispatch)]
 public sealed class Application
 {
     internal static readonly Application Instance = new();
@@ -45,7 +44,6 @@ public sealed class Application
     }
 }
 
-[ComVisible(true), ClassInterface(ClassInterfaceType.AutoDispatch)]
 public sealed class Presentations
 {
     internal readonly List<Presentation> All = [];
@@ -62,14 +60,12 @@ public sealed class Presentations
     }
 }
 
-[ComVisible(true), ClassInterface(ClassInterfaceType.AutoDispatch)]
 public sealed class Windows
 {
     internal Windows(int count) => Count = count;
     public int Count { get; }
 }
 
-[ComVisible(true), ClassInterface(ClassInterfaceType.AutoDispatch)]
 public sealed class Presentation
 {
     internal readonly bool WithWindow;
@@ -106,7 +102,6 @@ public sealed class Presentation
         : value;
 }
 
-[ComVisible(true), ClassInterface(ClassInterfaceType.AutoDispatch)]
 public sealed class PageSetup
 {
     /// <summary>In points (EMU / 12700).</summary>
@@ -114,7 +109,6 @@ public sealed class PageSetup
     public float SlideHeight { get; init; }
 }
 
-[ComVisible(true), ClassInterface(ClassInterfaceType.AutoDispatch)]
 public sealed class Slides
 {
     internal readonly List<Slide> All;
@@ -123,7 +117,6 @@ public sealed class Slides
     public Slide Item(int index) => All[index - 1];
 }
 
-[ComVisible(true), ClassInterface(ClassInterfaceType.AutoDispatch)]
 public sealed class Slide
 {
     internal Slide(int id, List<Shape> shapes) { SlideID = id; Shapes = new Shapes(shapes); }
@@ -136,7 +129,6 @@ public sealed class Slide
             ? Picture.Jpeg(ScaleWidth, ScaleHeight) : Picture.Png(ScaleWidth, ScaleHeight));
 }
 
-[ComVisible(true), ClassInterface(ClassInterfaceType.AutoDispatch)]
 public sealed class Shapes
 {
     internal readonly List<Shape> All;
@@ -145,7 +137,6 @@ public sealed class Shapes
     public Shape Item(int index) => All[index - 1];
 }
 
-[ComVisible(true), ClassInterface(ClassInterfaceType.AutoDispatch)]
 public sealed class Shape
 {
     /// <summary>ppMediaType: 2 sound, 3 movie; 0 here for a shape that is not media.</summary>
@@ -154,14 +145,13 @@ public sealed class Shape
     internal Shape(string name, int media, int lengthMs) { Name = name; Media = media; LengthMs = lengthMs; }
 
     public string Name { get; }
-    public int MediaType => Media != 0 ? Media : throw NotMedia();
-    public MediaFormat MediaFormat => Media != 0 ? new MediaFormat(LengthMs) : throw NotMedia();
-
-    private static COMException NotMedia() =>
-        new("Shape : This member can only be accessed for a media object.", unchecked((int)0x80070057));
+    /// <summary>1 (ppMediaTypeOther) for a shape that is not media: a .NET client under Wine hangs on its second
+    /// failed IDispatch call, and the bridge reads MediaType of every shape on the slide.</summary>
+    public int MediaType => Media != 0 ? Media : 1;
+    public MediaFormat MediaFormat => Media != 0 ? new MediaFormat(LengthMs)
+        : throw new COMException("Shape.MediaFormat : This member can only be accessed for a media object.", unchecked((int)0x80004005));
 }
 
-[ComVisible(true), ClassInterface(ClassInterfaceType.AutoDispatch)]
 public sealed class MediaFormat
 {
     internal MediaFormat(int length) => Length = length;
@@ -169,7 +159,6 @@ public sealed class MediaFormat
     public int Length { get; }
 }
 
-[ComVisible(true), ClassInterface(ClassInterfaceType.AutoDispatch)]
 public sealed class SlideShowSettings
 {
     private readonly Presentation _p;
@@ -195,7 +184,6 @@ public sealed class SlideShowSettings
     }
 }
 
-[ComVisible(true), ClassInterface(ClassInterfaceType.AutoDispatch)]
 public sealed class SlideShowWindow
 {
     internal SlideShowWindow(SlideShowView view) => View = view;
@@ -203,7 +191,6 @@ public sealed class SlideShowWindow
 }
 
 /// <summary>A running show: position, screen state, players of the current slide's media, and its window.</summary>
-[ComVisible(true), ClassInterface(ClassInterfaceType.AutoDispatch)]
 public sealed class SlideShowView
 {
     private static readonly Dictionary<IntPtr, SlideShowView> ByWindow = [];
@@ -235,7 +222,7 @@ public sealed class SlideShowView
     public int GetClickCount() => 0;
 
     public void GotoSlide(int Index, int ResetSlide) => Move(Index >= 1 && Index <= Count ? Index
-        : throw new COMException("SlideShowView.GotoSlide : Index out of range.", unchecked((int)0x80070057)));
+        : throw new COMException("SlideShowView.GotoSlide : Index out of range.", unchecked((int)0x80004005)));
 
     /// <summary>Stays on the last slide, or goes back to the first when the show loops.</summary>
     public void Next() => Move(CurrentShowPosition == Count && _loop ? 1 : Math.Min(CurrentShowPosition + 1, Count));
@@ -248,7 +235,7 @@ public sealed class SlideShowView
         {
             if (_players.TryGetValue(ShapeId, out var player)) return player;
             var shape = Slide.Shapes.All.FirstOrDefault(s => s.Name == ShapeId && s.Media != 0)
-                ?? throw new COMException($"SlideShowView.Player : No media shape '{ShapeId}' on this slide.", unchecked((int)0x80070057));
+                ?? throw new COMException($"SlideShowView.Player : No media shape '{ShapeId}' on this slide.", unchecked((int)0x80004005));
             return _players[ShapeId] = new Player(shape.LengthMs);
         }
     }
@@ -316,7 +303,6 @@ public sealed class SlideShowView
 }
 
 /// <summary>Media player: a clock started by Play, held by Pause, reset by Stop.</summary>
-[ComVisible(true), ClassInterface(ClassInterfaceType.AutoDispatch)]
 public sealed class Player
 {
     private readonly int _length;

@@ -48,9 +48,9 @@ public sealed class ClassFactory : IClassFactory
     {
         result = IntPtr.Zero;
         if (outer != IntPtr.Zero) return unchecked((int)0x80040110); // CLASS_E_NOAGGREGATION
-        var unk = Marshal.GetIUnknownForObject(Application.Instance);
-        try { return Marshal.QueryInterface(unk, in iid, out result); }
-        finally { Marshal.Release(unk); }
+        var dispatch = Dispatch.For(Application.Instance);
+        try { return Marshal.QueryInterface(dispatch, in iid, out result); }
+        finally { Marshal.Release(dispatch); }
     }
 
     public int LockServer(bool lockIt) => 0;
@@ -107,6 +107,7 @@ internal static class Ui
         return activate && SetForegroundWindow(hwnd);
     });
 
+    /// <summary>Under Xvfb without a window manager, Wine waits up to 2 s for a full-screen window to be withdrawn.</summary>
     public static void Destroy(IntPtr hwnd) => Invoke(() => DestroyWindow(hwnd));
 
     public static void Repaint(IntPtr hwnd) => InvalidateRect(hwnd, 0, true);

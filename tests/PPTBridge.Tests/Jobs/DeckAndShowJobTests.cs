@@ -90,6 +90,7 @@ public sealed class DeckAndShowJobTests
         media = bridge.Result("controlEmbeddedMedia", new JsonObject { ["deckId"] = deckId, ["action"] = "toggle" })["embeddedMedia"]!;
         Assert.Equal("paused", media["state"]!.GetValue<string>());
 
+        Assert.False(bridge.Result("nextSlide", P(deckId))["atEnd"]!.GetValue<bool>());
         Assert.True(bridge.Result("nextSlide", P(deckId))["atEnd"]!.GetValue<bool>());
         Assert.Equal("NO_MEDIA_ON_SLIDE", bridge.ErrorCode("controlEmbeddedMedia", new JsonObject { ["deckId"] = deckId, ["action"] = "play" }));
         Assert.Equal("SLIDE_OUT_OF_RANGE", bridge.ErrorCode("gotoSlide", new JsonObject { ["deckId"] = deckId, ["slide"] = 9 }));

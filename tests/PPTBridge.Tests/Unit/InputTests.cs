@@ -111,13 +111,13 @@ public class InputTests
     }
 
     [Fact]
-    public void Ring_wait_wakes_on_later_read_and_times_out()
+    public async Task Ring_wait_wakes_on_later_read_and_times_out()
     {
         var r = new RawInputRing();
         Assert.Null(r.WaitForMatch(0x22, 1000, 20));
         var t = Task.Run(async () => { await Task.Delay(30); r.Record(new(0x22, "late", 1010)); });
         Assert.Equal("late", r.WaitForMatch(0x22, 1000, 2000));
-        t.Wait();
+        await t;
     }
 
     [Theory]

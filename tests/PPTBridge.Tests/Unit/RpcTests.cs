@@ -40,7 +40,7 @@ public class RpcTests
     [InlineData("{\"jsonrpc\":\"1.0\",\"method\":\"ping\"}", "INVALID_REQUEST")]
     [InlineData("{\"jsonrpc\":\"2.0\",\"id\":1}", "INVALID_REQUEST")]
     [InlineData("{\"jsonrpc\":\"2.0\",\"method\":\"\"}", "INVALID_REQUEST")]
-    // Fault: a non-string "jsonrpc" or "method" escapes as InvalidOperationException (JsonRpc.2.cs:39,44).
+    // A non-string "jsonrpc" or "method" is an invalid request too, not an escaped InvalidOperationException.
     [InlineData("{\"jsonrpc\":2,\"method\":\"ping\"}", "INVALID_REQUEST")]
     [InlineData("{\"jsonrpc\":\"2.0\",\"method\":5}", "INVALID_REQUEST")]
     public void Parse_rejects_bad_frames_with_rpc_error(string line, string code)

@@ -11,8 +11,8 @@ public sealed class WindowsInputWatchdogJobTests(ITestOutputHelper log)
 {
     private static JsonObject P(string deckId) => new() { ["deckId"] = deckId };
 
-    private static string Open(Bridge bridge, int slides = 3) => bridge.Result("openDeck", new JsonObject
-        { ["filePath"] = Bridge.WinPath(TestDecks.Plain(TestDecks.TempDir(), slides)) }, 90_000)["deck"]!["deckId"]!.GetValue<string>();
+    private static string Open(Bridge bridge) => bridge.Result("openDeck", new JsonObject
+        { ["filePath"] = Bridge.WinPath(TestDecks.Plain(TestDecks.TempDir(), 3)) }, 90_000)["deck"]!["deckId"]!.GetValue<string>();
 
     private static JsonObject Run(Bridge bridge, string deckId) =>
         bridge.Result("runSlideShow", new JsonObject { ["deckId"] = deckId, ["monitor"] = 0 }, 60_000);
@@ -20,11 +20,13 @@ public sealed class WindowsInputWatchdogJobTests(ITestOutputHelper log)
     private static int Slide(Bridge bridge, string deckId) =>
         bridge.Result("getDeckInfo", P(deckId))["deck"]!["slideShow"]!["currentSlide"]!.GetValue<int>();
 
+    private static int Key(JsonObject raw) => raw["event"]!["virtualKey"]!.GetValue<int>();
+
     private JsonObject Log(string what, JsonObject o) { log.WriteLine($"{what}: {o.ToJsonString()}"); return o; }
 
     private static string Tool(string file, params string[] args)
     {
-        var psi = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        var psi = new ProcessStartInfo(file) { RedirectStandardOutput = true, UseShellExecute = false };
         foreach (var a in args) psi.ArgumentList.Add(a);
         using var p = Process.Start(psi)!;
         var output = p.StandardOutput.ReadToEnd();
@@ -92,7 +94,8 @@ public sealed class WindowsInputWatchdogJobTests(ITestOutputHelper log)
     {
         using var bridge = new Bridge();
         var devices = Log("listInputDevices", bridge.Result("listInputDevices", new JsonObject { ["refresh"] = true }))["devices"]!.AsArray();
-        var keyboard = devices.First(d => d!["vendorId"] is not null && d["productId"] is not null)!;
+        // Wine's keyboard: \\?\HID#VID_845E&PID_0002#...
+        var keyboard = devices.First(d => d!["vendorId"]?.GetValue<int>() == 0x845E && d["productId"]?.GetValue<int>() == 2)!;
         var deviceId = keyboard["deviceId"]!.GetValue<string>();
         Assert.StartsWith("dev_", deviceId);
 
@@ -110,18 +113,16 @@ public sealed class WindowsInputWatchdogJobTests(ITestOutputHelper log)
         Run(bridge, deckId);
         Thread.Sleep(1000);
         PressInShow("Next");
-        var raw = Log("rawInputReceived", bridge.WaitFor("rawInputReceived")["params"]!.AsObject());
+        var raw = Log("rawInputReceived", bridge.WaitFor("rawInputReceived", p => Key(p) == 34)["params"]!.AsObject());
         Assert.Equal(deviceId, raw["event"]!["deviceId"]!.GetValue<string>());
-        Assert.Equal(34, raw["event"]!["virtualKey"]!.GetValue<int>());
         Assert.Equal("next-slide", raw["resolvedAction"]!.GetValue<string>());
-        Thread.Sleep(500);
+        Thread.Sleep(500);   // swallowed, failOpenCount and the slide are recorded, not asserted: the hook decides in its own time
         log.WriteLine($"show slide after PageDown: {Slide(bridge, deckId)}");
 
         var learning = Log("setInputCapture learning", bridge.Result("setInputCapture", new JsonObject { ["enabled"] = true, ["learning"] = true }));
         Assert.True(learning["learning"]!.GetValue<bool>());
         PressInShow("a");
-        var unbound = Log("rawInputReceived learning", bridge.WaitFor("rawInputReceived")["params"]!.AsObject());
-        Assert.Equal(0x41, unbound["event"]!["virtualKey"]!.GetValue<int>());
+        var unbound = Log("rawInputReceived learning", bridge.WaitFor("rawInputReceived", p => Key(p) == 0x41)["params"]!.AsObject());
         Assert.Equal(deviceId, unbound["event"]!["deviceId"]!.GetValue<string>());
         Assert.Null(unbound["resolvedAction"]);
         bridge.Result("endSlideShow", P(deckId));
@@ -169,7 +170,7 @@ public sealed class WindowsInputWatchdogJobTests(ITestOutputHelper log)
     {
         using var bridge = new Bridge(env: new Dictionary<string, string> { ["WELNEREX_DEBUG_STA"] = "1" });
         var slow = bridge.CallAsync("debugBlockSta", new JsonObject { ["ms"] = 3000 });
-        Thread.Sleep(300);
+        Thread.Sleep(500);
         var expired = Log("listDecks expired", bridge.Call("listDecks", wygasaPoMs: 500));
         Assert.Equal("REQUEST_EXPIRED", expired["error"]!["data"]!["code"]!.GetValue<string>());
         Assert.Equal(3000, slow.Result["result"]!["blockedMs"]!.GetValue<int>());

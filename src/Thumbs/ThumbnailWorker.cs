@@ -219,7 +219,7 @@ internal static class ThumbnailWorker
         return null;
     }
 
-    private static void Emit(JsonObject payload)
+    internal static void Emit(JsonObject payload)
     {
         var json = payload.ToJsonString();
         // A bare '\n' ends each line, one JSON object per line, matching the service's ReadLine
@@ -231,7 +231,7 @@ internal static class ThumbnailWorker
         Console.Out.Flush();
     }
 
-    private static string? ReadArg(string[] args, string name)
+    internal static string? ReadArg(string[] args, string name)
     {
         // The loop stops one short of the end, so a flag given as the last argument, with no
         // value, reads as absent.

@@ -139,7 +139,7 @@ public sealed class Shapes
 
 public sealed class Shape
 {
-    /// <summary>ppMediaType: 2 sound, 3 movie; 0 here for a shape that is not media.</summary>
+    /// <summary>ppMediaType: 2 sound, 3 movie; 0 for a shape that is not media (MediaType then answers 1).</summary>
     internal readonly int Media;
     internal readonly int LengthMs;
     internal Shape(string name, int media, int lengthMs) { Name = name; Media = media; LengthMs = lengthMs; }

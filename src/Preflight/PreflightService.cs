@@ -65,9 +65,9 @@ internal static class PreflightService
             ["label"] = Etykieta(r)
         };
         // Example: 4:3 gives 1.333, which lands here as ASPECT_NARROW, while 16:9 gives 1.778 and
-        // produces no finding.
+        // 16:10 gives 1.6, and both produce no finding.
         if (r < 1.2) return [new Finding("aspectRatio", "ERROR", "ASPECT_PORTRAIT", p)];   // format pionowy
-        if (r < 1.7) return [new Finding("aspectRatio", "WARNING", "ASPECT_NARROW", p)];   // 4:3, 1.2:1, 1.4:1
+        if (r < 1.55) return [new Finding("aspectRatio", "WARNING", "ASPECT_NARROW", p)];   // 4:3, 1.2:1, 1.4:1
         if (r > 1.85) return [new Finding("aspectRatio", "WARNING", "ASPECT_WIDE", p)];    // superszeroki >16:9
         return [];                                                                          // 16:9 / 16:10
     }

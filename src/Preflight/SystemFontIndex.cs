@@ -81,9 +81,9 @@ internal sealed class SystemFontIndex {
 
     // Formy zlozone najpierw; porownanie ordinalne.
     private static readonly string[] Style = [
-        "bolditalic", "italicbold", "semibolditalic", "extrabolditalic", "ultrabolditalic",
+        "italicbold", "semibolditalic", "extrabolditalic", "ultrabolditalic",
         "extralightitalic", "ultralightitalic", "semilightitalic", "blackitalic", "heavyitalic",
-        "lightitalic", "mediumitalic", "thinitalic", "bookitalic", "regularitalic", "demibolditalic",
+        "lightitalic", "mediumitalic", "thinitalic", "bookitalic", "regularitalic", "demibolditalic", "bolditalic",
         "semibold", "demibold", "extrabold", "ultrabold", "extralight", "ultralight", "semilight",
         "condensed", "narrow", "expanded", "regular", "normal", "italic", "oblique", "bold", "light",
         "medium", "black", "heavy", "thin", "book", "roman", "hairline",

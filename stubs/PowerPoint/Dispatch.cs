@@ -1,3 +1,4 @@
+// Part of the PowerPoint stand-in (POWERPNT.exe, see Program.cs), not PowerPoint: the IDispatch that serves its object model to COM.
 using System.Collections;
 using System.Globalization;
 using System.Reflection;

@@ -1,3 +1,4 @@
+// Part of the PowerPoint stand-in (POWERPNT.exe, see Program.cs), not PowerPoint: its object model, from Application to the show.
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 

@@ -1,3 +1,4 @@
+// Part of the PowerPoint stand-in (POWERPNT.exe, see Program.cs), not PowerPoint: .pptx reading and placeholder pictures.
 using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Runtime.InteropServices;

@@ -23,7 +23,8 @@ public class PreflightTests
 
     [Theory]
     [InlineData(9144000, 6858000, "WARNING", "WARNING ASPECT_NARROW {\"ratio\":1.333,\"label\":\"4:3\"}", "4:3")]
-    [InlineData(1700, 1000, "OK", null, "16:9")]     // lower bound of the accepted range
+    [InlineData(10972800, 6858000, "OK", null, "16:10")]
+    [InlineData(1550, 1000, "OK", null, "16:10")]    // lower bound of the accepted range
     [InlineData(1850, 1000, "OK", null, "16:9")]     // upper bound
     [InlineData(2000, 1000, "WARNING", "WARNING ASPECT_WIDE {\"ratio\":2,\"label\":\"inne\"}", "inne")]
     [InlineData(6858000, 9144000, "ERROR", "ERROR ASPECT_PORTRAIT {\"ratio\":0.75,\"label\":\"pion\"}", "pion")]
@@ -114,6 +115,7 @@ public class PreflightTests
     [InlineData("Helvetica", "Helvetica-Bold", true)]           // asked name minus a style suffix
     [InlineData("Arial Bold", "Arial", true)]                   // installed name minus a style suffix
     [InlineData("Arial", "Arial Bold Italic", true)]            // compound suffix is tried first
+    [InlineData("Segoe UI", "Segoe UI Semibold Italic", true)]  // longer compound before the one that ends it
     [InlineData("Arial", "Arial Condensed Bold", false)]        // only one suffix is removed
     [InlineData("Abcdefghij Klmnopqrst Uvwxyz 12", "Abcdefghij Klmnopqrst Uvwxyz 12 Pro", true)] // 31 chars: GDI-cut
     [InlineData("Abcdefghij Klmnopqrst Uvwxyz 1", "Abcdefghij Klmnopqrst Uvwxyz 1 Pro", false)]  // 30 chars: not cut

@@ -110,6 +110,8 @@ public sealed class InputProfiles
     /// </summary>
     public IReadOnlySet<int> SwallowCandidates() => _kandydaci;
 
+    // Serialised, so the recompute that scans last also publishes last.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
     private void PrzeliczKandydatow()
     {
         var zbior = new System.Collections.Generic.HashSet<int>();

@@ -250,7 +250,7 @@ public sealed class InputThread : IDisposable
         {
             d.LastSeenMs = now;
             seen.Add(d.Identity.DeviceId);
-            if (!_devices.ContainsKey(d.Identity.DeviceId)) changed = true;
+            if (!_devices.TryGetValue(d.Identity.DeviceId, out var byl) || !byl.IsConnected) changed = true;
             _devices[d.Identity.DeviceId] = d;
         }
 

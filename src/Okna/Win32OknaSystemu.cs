@@ -16,7 +16,8 @@ internal sealed class Win32OknaSystemu : IOknaSystemu
         var lista = new List<OpisOkna>(256);
         // Idziemy wg kolejności nakładania od okna na szczycie.
         var hwnd = Win32.GetTopWindow(nint.Zero);
-        while (hwnd != nint.Zero && lista.Count < Limit)
+        var krokow = 0;
+        while (hwnd != nint.Zero && krokow++ < Limit)
         {
             // Hidden windows are dropped here, so every entry has Visible set to true.
             if (Win32.IsWindowVisible(hwnd))

@@ -90,6 +90,11 @@ internal sealed class PowerPointHost : IDisposable
     public void Ensure()
     {
         if (IsAlive) return;
+        // What is left of an instance that exited, with or without MarkCrashed, is let go first.
+        Com.Release(_app);
+        _app = null;
+        _process?.Dispose();
+        _process = null;
 
         Status = PowerPointStatus.Starting;
         var progId = Type.GetTypeFromProgID("PowerPoint.Application", throwOnError: false)
@@ -108,10 +113,12 @@ internal sealed class PowerPointHost : IDisposable
             ComRetryPolicy.Execute(() => Com.Set(_app, "Visible", -1), "app.Visible");
             Version = ComRetryPolicy.Execute(() => Com.GetString(_app, "Version"), "app.Version");
         }
-        catch (RpcException) { Status = PowerPointStatus.Unresponsive; throw; }
+        catch (RpcException) { Status = PowerPointStatus.Unresponsive; Com.Release(_app); _app = null; throw; }
         catch (COMException ex)
         {
             Status = PowerPointStatus.Absent;
+            Com.Release(_app);
+            _app = null;
             throw new RpcException(ErrorCodes.PowerPointUnavailable.Name, ErrorCodes.PowerPointUnavailable.Value, $"Nie udało się uruchomić PowerPointa: 0x{ex.HResult:X8} {ex.Message}", true, null, ex);
         }
 
@@ -214,6 +221,7 @@ internal sealed class PowerPointHost : IDisposable
         // Must run before _weStartedIt is cleared, since EnsureProcessGone returns early when it
         // is false.
         EnsureProcessGone();
+        _process?.Dispose();
         _process = null;
         _weStartedIt = false;
         Status = PowerPointStatus.Absent;

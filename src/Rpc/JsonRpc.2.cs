@@ -52,8 +52,11 @@ public sealed class JsonRpcDispatcher
         if (root["id"] is JsonValue idv && idv.TryGetValue<long>(out var n))
             id = n;
 
-        // A missing "params" becomes an empty object, so handlers never see null.
-        JsonObject parameters = root["params"]?.AsObject() ?? new JsonObject();
+        // A missing "params" becomes an empty object, so handlers never see null; params that are not
+        // an object (a positional array) are INVALID_PARAMS.
+        JsonObject parameters = root["params"] is { } p
+            ? p as JsonObject ?? throw RpcException.InvalidParams("Oczekiwano \"params\" jako obiektu JSON.")
+            : new JsonObject();
 
         long? wygasaPoMs = null;
         if (root["wygasaPoMs"] is JsonValue wv && wv.TryGetValue<long>(out var w))

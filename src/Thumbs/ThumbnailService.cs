@@ -59,6 +59,9 @@ internal sealed class ThumbnailService
         // The cache folder name carries the size, e.g. hash "sha256:ab12" at 480x270 png gives
         // "ab12_480x270.png", so another size never shares or overwrites these files.
         var cacheDir = Path.Combine(_cacheRoot, CacheKey(fileHash, width, height, format));
+        // A worker still rendering into that folder is no cache hit: its own job is handed back.
+        if (Find(deckId, width, height) is { State: "RUNNING" } running && running.CacheDir == cacheDir)
+            return (running, false);
         var job = new Job(
             $"job_{++_sequence:D3}", deckId, cacheDir, width, height, format);
         // The job is registered before the cache check, so a cache hit is also findable by id and
@@ -131,8 +134,9 @@ internal sealed class ThumbnailService
         {
             using var process = Process.Start(startInfo)
                 ?? throw new InvalidOperationException("Nie udało się uruchomić procesu roboczego.");
-            // Stdout is read to the end before waiting, so the worker never blocks on a full
-            // output pipe.
+            // Stdout is read to the end before waiting, and stderr is drained alongside, so the worker
+            // never blocks on a full output or error pipe.
+            _ = process.StandardError.ReadToEndAsync();
             while (process.StandardOutput.ReadLine() is { } line)
             {
                 HandleWorkerLine(job, line);

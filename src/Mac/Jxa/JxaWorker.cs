@@ -49,6 +49,7 @@ internal sealed class JxaWorker : IDisposable
     {
         TaskCompletionSource<JsonObject> zapytanie;
         long id;
+        Process? wyslanyDo;
 
         // The lock covers starting the process, taking an id and writing the line, so lines are
         // never interleaved. Waiting happens outside the lock, so other callers can send while
@@ -56,6 +57,7 @@ internal sealed class JxaWorker : IDisposable
         lock (_bramka)
         {
             UpewnijSie();
+            wyslanyDo = _proces;
             id = Interlocked.Increment(ref _nastepneId);
             // Completion comes from the reader thread, so continuations must not run inline on it
             // and stall later replies.
@@ -81,9 +83,9 @@ internal sealed class JxaWorker : IDisposable
         if (!zapytanie.Task.Wait(limit))
         {
             // A timeout kills the whole process, which also fails every other pending request. The
-            // next call starts a fresh process.
+            // next call starts a fresh process. A process that was already replaced is left alone.
             _czekajace.TryRemove(id, out _);
-            lock (_bramka) Zabij($"polecenie {id} przekroczyło {limit.TotalMilliseconds:F0} ms");
+            lock (_bramka) if (_proces == wyslanyDo) Zabij($"polecenie {id} przekroczyło {limit.TotalMilliseconds:F0} ms");
             throw Niereagujacy("polecenie nie wróciło w limicie", limit);
         }
 
@@ -141,8 +143,8 @@ internal sealed class JxaWorker : IDisposable
         }
 
         var proces = Process.Start(start) ?? throw new InvalidOperationException("Nie uruchomiono procesu JXA.");
-        // The script must print a line with "typ":"gotowy" within 10 s. Otherwise it is killed,
-        // _proces stays null and the next call tries again.
+        // The script must print a line with "typ":"gotowy" within 10 s. Otherwise it is killed and
+        // disposed, _proces stays null and the next call tries again.
         var gotowy = new ManualResetEventSlim(false);
         new Thread(() => Czytaj(proces, gotowy)) { IsBackground = true, Name = "jxa-stdout" }.Start();
         proces.ErrorDataReceived += (_, e) =>
@@ -157,6 +159,7 @@ internal sealed class JxaWorker : IDisposable
         if (!gotowy.Wait(TimeSpan.FromSeconds(10)))
         {
             try { proces.Kill(entireProcessTree: true); } catch { }
+            proces.Dispose();
             throw new RpcException(
                 ErrorCodes.PowerPointUnavailable.Name,
                 ErrorCodes.PowerPointUnavailable.Value,

@@ -301,8 +301,8 @@ internal sealed partial class DeckiMac
                     }
                 }
 
-                // Stops once every visible matching window reports X below zero.
-                if (awaryjnie && widoczne.All(o => Okna.Ax.Pozycja(o.Element).X < 0))
+                // Stops once visible matching windows exist and every one reports X below zero.
+                if (awaryjnie && widoczne.Count > 0 && widoczne.All(o => Okna.Ax.Pozycja(o.Element).X < 0))
                 {
                     // okno wciśnięte w róg zamiast zniknięcia (prezentacja w trakcie)
                     EventLog.Info("DOC_WINDOW_CORNERED", deck.DeckId + ": minimalizacja zignorowana (trwa pokaz) — okno edycji w rogu");

@@ -110,6 +110,8 @@ internal sealed class PokazMac
             {
                 // Już z tym nie zdąży.
             }
+            // The show is never registered, so its retained window handle is let go here.
+            ZapomnijOknoPokazu(deck);
 
             throw new RpcException(ErrorCodes.MonitorNotFound.Name, ErrorCodes.MonitorNotFound.Value,
                 "PowerPoint na Macu stawia pokaz tylko na monitorze niegłównym — drugiego monitora nie ma.",

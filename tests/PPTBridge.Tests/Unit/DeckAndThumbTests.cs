@@ -100,4 +100,27 @@ public class DeckAndThumbTests
         Assert.Equal("FAILED", job.State);   // the worker was started and could not run
         Assert.Equal(3, Directory.GetFiles(set).Length);   // old files stay
     }
+
+    [Fact]
+    public async Task Thumbs_request_while_worker_renders_gets_that_job_and_chatty_worker_ends()
+    {
+        // a worker that writes its first thumbnail, waits for the --file path to appear, then fills its error pipe
+        var release = Path.Combine(_dir, "go.pptx");
+        var worker = Path.Combine(_dir, "worker.sh");
+        File.WriteAllText(worker, "#!/bin/sh\nmkdir -p \"$5\"; echo x > \"$5/0001.png\"\n"
+            + "while [ ! -f \"$3\" ]; do sleep 0.05; done\nhead -c 300000 /dev/zero >&2\necho '{\"type\":\"workerDone\"}'\n");
+        File.SetUnixFileMode(worker, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var service = new ThumbnailService(Path.Combine(_dir, "thumbs"));
+        var done = new TaskCompletionSource<ThumbnailService.Job>(TaskCreationOptions.RunContinuationsAsynchronously);
+        service.Completed += j => done.TrySetResult(j);
+
+        var (first, _) = service.Request("deck_001", release, "sha256:cd34", 320, 180, "png", worker);
+        for (var i = 0; i < 200 && !File.Exists(Path.Combine(first.CacheDir, "0001.png")); i++) await Task.Delay(50);
+        var (again, cached) = service.Request("deck_001", release, "sha256:cd34", 320, 180, "png", worker);
+
+        Assert.Same(first, again);   // one file of the set is no cache hit
+        Assert.False(cached);
+        File.WriteAllText(release, "x");
+        Assert.Equal("DONE", (await done.Task.WaitAsync(TimeSpan.FromSeconds(10))).State);
+    }
 }

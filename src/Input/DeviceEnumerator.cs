@@ -14,7 +14,7 @@ public sealed record InputDeviceInfo
     public long LastSeenMs { get; set; }
 }
 
-/// Wyliczanie klawiatur Raw Input — rozkład 04 §B.1 (input/DeviceEnumerator.cs).
+/// Wyliczanie klawiatur Raw Input.
 internal static class DeviceEnumerator
 {
     public static List<InputDeviceInfo> List()
@@ -92,7 +92,7 @@ internal static class DeviceEnumerator
 
     /// (ProductName, Manufacturer, Serial) przez HID — klasyczny interfejs
     /// przycisku BLE i klikera USB tego samego sprzętu wychodzi w tych samych
-    /// trzech polach (07 §3.1.1).
+    /// trzech polach.
     private static (string? product, string? manufacturer, string? serial) HidStrings(string devicePath)
     {
         // Dostęp 0 wystarcza do odczytu parametrów urządzenia — bez dzielenia

@@ -5,9 +5,9 @@ using Welnerex.PPTBridge.Interop;
 
 namespace Welnerex.PPTBridge.Input;
 
-/// Wątek wejść (04-data-contracts §5; rozkład 04 §B.1). Tworzy okno Raw Input i
+/// Wątek wejść. Tworzy okno Raw Input i
 /// pętlę wiadomości, oraz — w trybie przechwytu (wymaga wykrytego profilu) —
-/// wątek low-level hooka klawiatury (KeyboardHookThread.cs, 07 §3.2).
+/// wątek low-level hooka klawiatury (KeyboardHookThread.cs).
 ///
 /// ID urządzenia to ten sam Raw Input device name używany przez Windows —
 /// DevicePath_handle z RAWINPUTHEADER. Informacja naładunku (GetRawInputDeviceInfo)
@@ -31,7 +31,7 @@ public sealed class InputThread : IDisposable
     private volatile bool _running;
 
     /// Budżet czasu na skojarzenie keydownu z hooka z zapisem Raw Input
-    /// tego samego klawisza (07 §3.2, ADR-009).
+    /// tego samego klawisza.
     private const int BudzetKorelacjiMs = 3;
     /// <summary>
     /// Volatile because callers set these from other threads while the input and hook threads read
@@ -58,7 +58,7 @@ public sealed class InputThread : IDisposable
     /// Autopowtórzenie: w obrębie okna standardowego autorepeatu Windows
     /// (~500–620 ms opóźnienia, ~30 Hz powtórzeń) odstęp jest ciasny — kolejne
     /// naciśnięcie tego samego klawisza z tego samego urządzenia poniżej tego
-    /// progu liczy się jako powtórzenie (06 §3.2).
+    /// progu liczy się jako powtórzenie.
     private const int AutorepeatMs = 80;
     /// <summary>
     /// Counters change only through Interlocked and are read through Interlocked.Read.
@@ -167,7 +167,7 @@ public sealed class InputThread : IDisposable
     }
 
     /// Przechwyt — zakładanie hooka — dopuszczalny wyłącznie w trybie Aktywny przy
-    /// przynajmniej jednym wykrytym profilu (07 §3.2.5, §5).
+    /// przynajmniej jednym wykrytym profilu.
     public void SetCapture(bool enabled)
     {
         _captureEnabled = enabled;
@@ -184,7 +184,7 @@ public sealed class InputThread : IDisposable
     private void OnHookCallback() => Interlocked.Increment(ref _hookCallbacks);
 
     /// Decyzja połknięcia (wątek hooka). Naciśnięcie profilowanego klawisza idzie od
-    /// razu (~1 ms, 07 §3.2.2); rozstrzygnięcie zdarzenia Raw Input trwa do
+    /// razu (~1 ms); rozstrzygnięcie zdarzenia Raw Input trwa do
     /// BudzetKorelacjiMs — okno to wyłącznie pytanie o pochodzenie fizyczne.
     private bool DecideSwallow(int virtualKey, bool injected)
     {
@@ -232,7 +232,7 @@ public sealed class InputThread : IDisposable
             IsKeyUp = false,
             IsRepeat = repeat,
             ResolvedAction = akcja,
-            Swallowed = true,                         // odjęte wcześniej w locie (07 §3.2.3)
+            Swallowed = true,                         // odjęte wcześniej w locie
             MonotonicMs = now,
         });
     }

@@ -3,14 +3,14 @@ using Welnerex.PPTBridge.Interop;
 
 namespace Welnerex.PPTBridge.Input;
 
-/// Własny wątek WH_KEYBOARD_LL (07 §3.2.2; rozkład 04 §B.1; ADR-001 — hook w
+/// Własny wątek WH_KEYBOARD_LL (hook w
 /// istniejącym procesie). Wywłaszczony, trafiłby na zawieszający się klik
-/// komutera (405 ms — ~98 % zdarzeń klawiaturowych, 07 §2.C).
+/// komutera (405 ms — ~98 % zdarzeń klawiaturowych).
 ///
-/// Decyzja połknięcia: wstrzyknięte (LLKHF_INJECTED) — 07 §3.2.3 — oraz, dzięki
-/// portowi KeySwallowDecider (jednoznaczny dopasowanie Raw Input w oknie czasowym;
-/// porty i regresja: Tools/measure-c.mjs), realny fizyczny keystroke klikera —
-/// bez fałszy innych wejść. Callback inline, reszta asynchronicznie (07 §2.C.2).
+/// Decyzja połknięcia: wstrzyknięte (LLKHF_INJECTED) oraz, dzięki
+/// portowi KeySwallowDecider (jednoznaczny dopasowanie Raw Input w oknie czasowym),
+/// realny fizyczny keystroke klikera —
+/// bez fałszy innych wejść. Callback inline, reszta asynchronicznie.
 ///
 /// Hook staje wyłącznie, gdy przechwyt jest włączony i wykryto profil (SetWanted).
 internal sealed class KeyboardHookThread : IDisposable

@@ -9,7 +9,7 @@ using Welnerex.PPTBridge.Rpc;
 namespace Welnerex.PPTBridge.Ppt;
 
 /// <summary>
-/// Dostęp do PowerPointa przez COM. Nie używamy GetObject (G1).
+/// Dostęp do PowerPointa przez COM. Nie używamy GetObject.
 /// </summary>
 internal sealed class PowerPointHost : IDisposable
 {
@@ -195,7 +195,7 @@ internal sealed class PowerPointHost : IDisposable
     }
 
     /// <summary>
-    /// G1: Quit wyłącznie na tym, co sami odpaliliśmy. Cudzej instancji ani dokumentów nie ruszamy;
+    /// Quit wyłącznie na tym, co sami odpaliliśmy. Cudzej instancji ani dokumentów nie ruszamy;
     /// nie używamy GetObject.
     /// </summary>
     public void Dispose()

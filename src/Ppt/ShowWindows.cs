@@ -166,7 +166,7 @@ internal static class ShowWindowPlacer
         };
     }
 
-    /// <summary>G4: prostokąt poza wszystkimi monitorami.</summary>
+    /// <summary>Prostokąt poza wszystkimi monitorami.</summary>
     internal static Win32.RECT ProstokatPozaEkranami() =>
         PozaEkranami.Prostokat(DisplayEnumerator.List().Select(m => (m.Bounds, m.IsPrimary)).ToList());
 

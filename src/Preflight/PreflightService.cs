@@ -5,7 +5,7 @@ internal readonly record struct LinkedMedia(string Target, int Slide, bool Reach
 internal readonly record struct EmbeddedMedia(string ContentType, long Bytes, int Slide);
 
 /// <summary>
-/// <c>preflight/report</c> (contract-v1): cheap guaranteed checks performed right before open —
+/// <c>preflight/report</c>: cheap guaranteed checks performed right before open —
 /// fast, no PowerPoint, works offline. <c>fileHash</c> is computed by the host so the report
 /// is tied to the exact bytes that will be opened.
 /// </summary>

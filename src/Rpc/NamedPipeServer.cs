@@ -79,7 +79,7 @@ public sealed class NamedPipeServer : IAsyncDisposable
             }
             catch (IOException exception)
             {
-                // Host wyszedł w połowie wymiany - normalny scenariusz ("zniknął B").
+                // Host wyszedł w połowie wymiany - normalny scenariusz.
                 EventLog.Warn("PIPE_IO_ERROR", exception.Message);
                 break;
             }

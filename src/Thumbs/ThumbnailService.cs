@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 namespace Welnerex.PPTBridge.Thumbs;
 
 /// <summary>
-/// Zarządca miniatur (390-thumbs.md).
+/// Zarządca miniatur.
 ///
 /// Worker renderuje w OSOBNYM procesie, nigdy handlerem RPC. Dwie warstwy:
 ///

@@ -13,11 +13,11 @@ using Welnerex.PPTBridge.Rpc;
 namespace Welnerex.PPTBridge.Mac.Jxa;
 
 /// <summary>
-/// Proces <c>osascript -l JavaScript</c> obsługujący kolejne polecenia AppleScripta (§15.4.1, DI-MAC-2).
+/// Proces <c>osascript -l JavaScript</c> obsługujący kolejne polecenia AppleScripta.
 ///
 /// Protokół na stdin/stdout: jedna linia JSON-RPC na linię. Zapytania idą w kolejności; odpowiedzi
 /// czytane są w tle i dopasowywane po <c>id</c>. Polecenie, które nie wróci w limicie, zabija proces –
-/// restart jest dopuszczony przez §15.4.1: restart traci stan prezentacji (to poza tym rozdziałem).
+/// restart jest dopuszczony: restart traci stan prezentacji.
 /// </summary>
 internal sealed class JxaWorker : IDisposable
 {

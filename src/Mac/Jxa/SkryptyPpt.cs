@@ -1,10 +1,10 @@
 namespace Welnerex.PPTBridge.Mac.Jxa;
 
 /// <summary>
-/// Źródła AppleScripta wysyłane do PowerPointa (§15.2.3, liczby z §15.5.10).
+/// Źródła AppleScripta wysyłane do PowerPointa.
 ///
-/// Każdy skrypt opakowany jest w <c>with timeout of N seconds … end timeout</c> (§15.2.1): bez tego AE
-/// czeka na odpowiedź domyślnie 2 min i po cichu pauzuje skrypt na czas modalnego dialogu (§15.3.2).
+/// Każdy skrypt opakowany jest w <c>with timeout of N seconds … end timeout</c>: bez tego AE
+/// czeka na odpowiedź domyślnie 2 min i po cichu pauzuje skrypt na czas modalnego dialogu.
 /// To dodatkowa obrona – główną jest limit czasu oczekiwania po stronie demona.
 /// </summary>
 internal static class SkryptyPpt
@@ -34,7 +34,7 @@ internal static class SkryptyPpt
 
     public static string Wersja() => Powiedz("return version");
 
-    /// <summary>Otwiera plik bez okna dokumentu; nazwa po otwarciu = nazwa pliku (§15.5.5).</summary>
+    /// <summary>Otwiera plik bez okna dokumentu; nazwa po otwarciu = nazwa pliku.</summary>
     public static string Otworz(string sciezka) => Powiedz(
         $"open POSIX file {Cudz(sciezka)}\n" +
         "set p to active presentation\n" +
@@ -57,7 +57,7 @@ internal static class SkryptyPpt
         "end repeat\n" +
         "return \"brak\"", 60);
 
-    /// <summary>Start prezentera od slajdu (§15.5.04b: show with presenter = true).</summary>
+    /// <summary>Start prezentera od slajdu (show with presenter = true).</summary>
     public static string Start(string nazwa, int odSlajdu, bool prezenter = true) => Powiedz(
         $"set p to presentation {Cudz(nazwa)}\n" +
         "set s to slide show settings of p\n" +
@@ -83,24 +83,24 @@ internal static class SkryptyPpt
 
     public static string Poprzedni(string nazwa) => Powiedz(OknoPokazu(nazwa) + "go to previous slide v\nreturn \"ok\"");
 
-    /// <summary>Numer slajdu + stan pokazu (§15.4.1 q:pokaz:stan).</summary>
+    /// <summary>Numer slajdu + stan pokazu.</summary>
     public static string Stan(string nazwa) => Powiedz(
         OknoPokazu(nazwa) +
         "return \"\" & (slide index of slide of v) & \"|\" & (slide state of v as text)");
 
-    /// <summary>Czerń (§15.5.01d): stan <c>slide show state black screen</c>; cofnięcie przez running (§15.5.07).</summary>
+    /// <summary>Czerń: stan <c>slide show state black screen</c>; cofnięcie przez running.</summary>
     public static string Czern(string nazwa, bool wlacz) => Powiedz(
         OknoPokazu(nazwa) +
         $"set slide state of v to {(wlacz ? "slide show state black screen" : "slide show state running")}\nreturn \"ok\"");
 
     public static string Zakoncz(string nazwa) => Powiedz(OknoPokazu(nazwa) + "exit slide show v\nreturn \"ok\"");
 
-    /// <summary>Eksport PDF wskazanej prezentacji (§15.5.09).</summary>
+    /// <summary>Eksport PDF wskazanej prezentacji.</summary>
     public static string ZapiszPdf(string nazwa, string sciezkaPdf) => Powiedz(
         $"save presentation {Cudz(nazwa)} in POSIX file {Cudz(sciezkaPdf)} as save as PDF\nreturn \"ok\"",
         sekundy: 300);
 
-    /// <summary>Sterowanie filmem ze slajdu (§15.5.11): odczyt stanu + opcjonalna komenda.</summary>
+    /// <summary>Sterowanie filmem ze slajdu: odczyt stanu + opcjonalna komenda.</summary>
     public static string Film(string nazwa, string ksztalt, string? polecenie) => Powiedz(
         OknoPokazu(nazwa) +
         $"set g to get player from v for shape {Cudz(ksztalt)} of slide of v\n" +

@@ -4,7 +4,7 @@ using Welnerex.PPTBridge.Mac.Okna;
 namespace Welnerex.PPTBridge.Mac.Keynote;
 
 /// <summary>
-/// Okna odtwarzacza Keynote (repo C14-02, ADR 0008): przeniesienie odtwarzacza na salę, pełny ekran
+/// Okna odtwarzacza Keynote: przeniesienie odtwarzacza na salę, pełny ekran
 /// i zdejmowanie z sali okien edycji.
 /// </summary>
 internal static class OknoOdtwarzacza
@@ -25,7 +25,7 @@ internal static class OknoOdtwarzacza
 
         while (sw.Elapsed < limit)
         {
-            // Okno jest bezpośrednim dzieckiem aplikacji (P2-01); szukane po tytule.
+            // Okno jest bezpośrednim dzieckiem aplikacji; szukane po tytule.
             var okna = Ax.Okna(pid);
             try
             {
@@ -92,10 +92,10 @@ internal static class OknoOdtwarzacza
     }
 
     /// <summary>
-    /// C14-02 przypadek B (E4 P5-09 pkt 22). <paramref name="nazwa"/> to tytuł edytora (zwykle plik .key):
+    /// <paramref name="nazwa"/> to tytuł edytora (zwykle plik .key):
     /// Keynote otwiera okno edycji obok odtwarzania i potrafi je zostawić na sali.
     /// Pilnuje sali przez <paramref name="limit"/> i zdejmuje <c>AXFullScreen</c> z okna, które ją okupuje (zdarza się obu
-    /// kolejnościom otwarcia, P5-09 pkt 14/15). Edycji nie zamyka — to decyzja operatora i prezentacji.
+    /// kolejnościom otwarcia). Edycji nie zamyka — to decyzja operatora i prezentacji.
     /// </summary>
     public static void ZdejmijEdycjeZSali(int pid, string nazwa, Prostokat sala, TimeSpan limit)
     {
@@ -103,7 +103,7 @@ internal static class OknoOdtwarzacza
         // If the main screen's bounds are unknown, an editor window is minimised where it is,
         // without being moved.
         var od = Ekrany.Granice(Ekrany.Glowny());
-        // P5-09 pkt 23: na sali pokaz odtwarza sam, edytor trzeba jeszcze zdjąć z sali.
+        // Na sali pokaz odtwarza sam, edytor trzeba jeszcze zdjąć z sali.
         long? naSali = null;
         while (sw.Elapsed < limit)
         {
@@ -162,7 +162,7 @@ internal static class OknoOdtwarzacza
     }
 
     /// <summary>
-    /// Otwierane okno Keynote bywa pełnoekranowe i zasłania drugi monitor (ADR 0008) — zdejmuje z niego
+    /// Otwierane okno Keynote bywa pełnoekranowe i zasłania drugi monitor — zdejmuje z niego
     /// pełny ekran, przenosi na monitor główny i chowa do Docka.
     /// Jeśli to się nie uda w <paramref name="limit"/>, zostaje tylko ostrzeżenie w dzienniku.
     /// </summary>

@@ -9,7 +9,7 @@ using Welnerex.PPTBridge.Rpc;
 namespace Welnerex.PPTBridge.Mac.Keynote;
 
 /// <summary>
-/// Pokaz Keynote: start na wybranym monitorze, nawigacja, stan i koniec — repo C14-02, ADR 0008.
+/// Pokaz Keynote: start na wybranym monitorze, nawigacja, stan i koniec.
 /// Dokument pozostaje otwarty mimo zakończenia pokazu.
 /// </summary>
 internal sealed class PokazKeynote(
@@ -85,7 +85,7 @@ internal sealed class PokazKeynote(
         // Restarting the same deck never gets here, because ShowRunning is checked first.
         if (Gra is { } gra && gra != deck.DeckId && decki.Znajdz(gra) is { } poprzedni)
         {
-            // Wymiana pokazu — następne okno to nowe (P2-06).
+            // Wymiana pokazu — następne okno to nowe.
             Zakoncz(poprzedni);
             Zastapiony?.Invoke(poprzedni, "replaced");
         }
@@ -181,7 +181,7 @@ internal sealed class PokazKeynote(
         }
         catch (RpcException e) when (e.Code == ErrorCodes.PowerPointCrashed.Name)
         {
-            // Keynote nie działa — pokaz i tak skończony (C14-02).
+            // Keynote nie działa — pokaz i tak skończony.
         }
 
         deck.ShowId = null;
@@ -193,7 +193,7 @@ internal sealed class PokazKeynote(
             Gra = null;
         }
 
-        // C14-02 pkt 3: okno edycji bywa zostawione przez pokaz na sali. Sala już wolna,
+        // Okno edycji bywa zostawione przez pokaz na sali. Sala już wolna,
         // dokument jeszcze otwarty — można je zdjąć i schować.
         if (_granice is { } od && zdrowie.Pid is { } pid2)
         {
@@ -210,7 +210,7 @@ internal sealed class PokazKeynote(
     public void Krok(DeckMac deck, bool dalej, bool calySlajd)
     {
         Wymagaj(deck, dalej ? "nextSlide" : "previousSlide");
-        // P5-15 pkt 10: najpierw pytać pokaz, nie plik.
+        // Najpierw pytać pokaz, nie plik.
         var odSlajdu = Odczyt(deck).Slajd;
         // If there is no visible neighbour, dokad equals odSlajdu, and no script is sent.
         var dokad = Sasiad(deck, odSlajdu, dalej);
@@ -271,7 +271,7 @@ internal sealed class PokazKeynote(
                 $"getState: pokaz Keynote {deck.DeckId} nie gra.", false, null, null);
         }
 
-        // Keynote ma dokładnie jeden pokaz naraz (C14-02 pkt 1)
+        // Keynote ma dokładnie jeden pokaz naraz
         return new PokazMac.Stan(slajd, slajd, false);
     }
 

@@ -4,7 +4,7 @@ using Welnerex.PPTBridge.Rpc;
 
 namespace Welnerex.PPTBridge.Mac.Ppt;
 
-/// <summary>Cykl życia decku (§15.2.5).</summary>
+/// <summary>Cykl życia decku.</summary>
 internal enum CyklDecku
 {
     /// <summary>

@@ -17,7 +17,7 @@ internal sealed class DeckMac
     public double SlideHeight { get; set; }
 
     /// <summary>
-    /// PowerPoint albo podczepiony Keynote (etap 8) — koleżanki jednej klasy (Mac-feedback M3).
+    /// PowerPoint albo podczepiony Keynote — koleżanki jednej klasy.
     /// Skrypty biorą pole zamiast zgadywać: to nie jest tożsamość dowolna (appId) — to dwa
     /// nazwane silniki prezentacji, o znanym zachowaniu.
     /// </summary>

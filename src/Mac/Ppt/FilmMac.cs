@@ -6,13 +6,13 @@ using System.Text.Json.Nodes;
 namespace Welnerex.PPTBridge.Mac.Ppt;
 
 /// <summary>
-/// getEmbeddedMediaState + controlEmbeddedMedia (spec 7.7, 8.7) — przez AppleScript.
+/// getEmbeddedMediaState + controlEmbeddedMedia — przez AppleScript.
 ///
-/// 0,24 s (spec 7.7) nie dotyczy Maca: JXA to ~1-3 ms, RunningBox tu nie wchodzi
+/// 0,24 s nie dotyczy Maca: JXA to ~1-3 ms, RunningBox tu nie wchodzi
 /// (skrypt jest synchroniczny, nie ma czasów podglądu do głosowania).
 ///
-/// controlEmbeddedMedia na osadzonym filmie w pokazie bywa ograniczone — to ta rzecz,
-/// którą Mac chciał wiedzieć przed etapem 1 (M2). Gdy nie działa: MEDIA_NOT_CONTROLLABLE z
+/// controlEmbeddedMedia na osadzonym filmie w pokazie bywa ograniczone.
+/// Gdy nie działa: MEDIA_NOT_CONTROLLABLE z
 /// powodem, nigdy ciche udawanie sukcesu.
 /// </summary>
 internal sealed class FilmMac

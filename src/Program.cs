@@ -296,18 +296,18 @@ internal static class Program
                 ?? throw RpcException.InvalidParams("listWindowsOnMonitor wymaga bounds {x,y,width,height}");
             // Missing bound fields count as 0, so an empty object selects a zero-sized rectangle
             // at the origin.
-            int Ch(string klucz) => bounds[klucz]?.GetValue<int>() ?? 0;
-            var okno = new Win32.RECT
+            int Wartosc(string klucz) => bounds[klucz]?.GetValue<int>() ?? 0;
+            var obszar = new Win32.RECT
             {
-                left = Ch("x"),
-                top = Ch("y"),
-                right = Ch("x") + Ch("width"),
-                bottom = Ch("y") + Ch("height")
+                left = Wartosc("x"),
+                top = Wartosc("y"),
+                right = Wartosc("x") + Wartosc("width"),
+                bottom = Wartosc("y") + Wartosc("height")
             };
 
             var opisy = new Win32OknaSystemu().Wszystkie();
-            var na = OknaNaMonitorze.Wybierz(opisy, okno);
-            return OknaNaMonitorze.Odpowiedz(na, OknaNaMonitorze.NazwyProcesow());
+            var wybrane = OknaNaMonitorze.Wybierz(opisy, obszar);
+            return OknaNaMonitorze.Odpowiedz(wybrane, OknaNaMonitorze.NazwyProcesow());
         });
 
         Methods.Register("getState", ExecutionAffinity.SingleThreadedApartment, _ =>

@@ -56,20 +56,20 @@ internal sealed class RawInputWindow : IDisposable
     {
         if (msg == Win32.WM_INPUT)
         {
-            var naglowek = (uint)Marshal.SizeOf<Win32.RAWINPUTHEADER>();
+            var headerSize = (uint)Marshal.SizeOf<Win32.RAWINPUTHEADER>();
             uint size = 0;
             // Two-call pattern: the first call only reports the record size.
-            Win32.GetRawInputData(lParam, Win32.RID_INPUT, nint.Zero, ref size, naglowek);
+            Win32.GetRawInputData(lParam, Win32.RID_INPUT, nint.Zero, ref size, headerSize);
             var buffer = Marshal.AllocHGlobal((int)size);
             try
             {
-                if (Win32.GetRawInputData(lParam, Win32.RID_INPUT, buffer, ref size, naglowek) == size)
+                if (Win32.GetRawInputData(lParam, Win32.RID_INPUT, buffer, ref size, headerSize) == size)
                 {
                     var header = Marshal.PtrToStructure<Win32.RAWINPUTHEADER>(buffer);
                     if (header.dwType == Win32.RIM_TYPEKEYBOARD)
                     {
                         // RAWKEYBOARD follows the header directly (24 bytes on x64/arm64).
-                        var kb = Marshal.PtrToStructure<Win32.RAWKEYBOARD>(buffer + (int)naglowek);
+                        var kb = Marshal.PtrToStructure<Win32.RAWKEYBOARD>(buffer + (int)headerSize);
                         _onKey(kb.VKey, (kb.Flags & Win32.RI_KEY_BREAK) != 0, header.hDevice);
                     }
                 }

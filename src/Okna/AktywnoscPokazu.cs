@@ -20,10 +20,10 @@ internal static class AktywnoscPokazu
     public static bool Zglos(nint pokaz)
     {
         // Non-client activation is sent first, then WM_ACTIVATE; each call may wait up to 200 ms.
-        var powraca = Win32.SendMessageTimeoutW(pokaz, WM_NCACTIVATE, WA_ACTIVE, IntPtr.Zero, SMTO_ABORTIFHUNG, LIMIT_MS, out _);
-        var powrotnakuoz = Win32.SendMessageTimeoutW(pokaz, WM_ACTIVATE, WA_ACTIVE, IntPtr.Zero, SMTO_ABORTIFHUNG, LIMIT_MS, out _);
+        var wynikNcActivate = Win32.SendMessageTimeoutW(pokaz, WM_NCACTIVATE, WA_ACTIVE, IntPtr.Zero, SMTO_ABORTIFHUNG, LIMIT_MS, out _);
+        var wynikActivate = Win32.SendMessageTimeoutW(pokaz, WM_ACTIVATE, WA_ACTIVE, IntPtr.Zero, SMTO_ABORTIFHUNG, LIMIT_MS, out _);
         // True only when both sends got a non-zero result; a timeout or hung window returns zero,
         // so the result is false.
-        return powraca != IntPtr.Zero && powrotnakuoz != IntPtr.Zero;
+        return wynikNcActivate != IntPtr.Zero && wynikActivate != IntPtr.Zero;
     }
 }

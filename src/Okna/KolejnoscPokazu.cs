@@ -8,11 +8,11 @@ internal static class KolejnoscPokazu
     /// </summary>
     public static nint PunktWstawienia(IReadOnlyList<OpisOkna> okna, nint pokaz)
     {
-        nint liderWarstw = nint.Zero;
+        nint punkt = nint.Zero;
         foreach (var okno in okna)
             if (okno.Hwnd != pokaz && okno.Visible && okno.Topmost)
-                liderWarstw = okno.Hwnd;
-        return liderWarstw;
+                punkt = okno.Hwnd;
+        return punkt;
     }
 
     /// <summary>

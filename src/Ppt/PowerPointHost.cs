@@ -97,7 +97,7 @@ internal sealed class PowerPointHost : IDisposable
         _process = null;
 
         Status = PowerPointStatus.Starting;
-        var progId = Type.GetTypeFromProgID("PowerPoint.Application", throwOnError: false)
+        var appType = Type.GetTypeFromProgID("PowerPoint.Application", throwOnError: false)
             ?? throw new RpcException(ErrorCodes.PowerPointUnavailable.Name, ErrorCodes.PowerPointUnavailable.Value, "PowerPoint nie jest zainstalowany albo ProgID jest niedostępne.", false, null, null);
 
         // Snapshot of POWERPNT pids taken before creation, so the pid that appears afterwards can
@@ -107,7 +107,7 @@ internal sealed class PowerPointHost : IDisposable
         var sw = Stopwatch.StartNew();
         try
         {
-            _app = Activator.CreateInstance(progId)
+            _app = Activator.CreateInstance(appType)
                 ?? throw new InvalidOperationException("Nie udało się utworzyć PowerPoint.Application.");
             // Visible ustawiane raz, przy tworzeniu.
             ComRetryPolicy.Execute(() => Com.Set(_app, "Visible", -1), "app.Visible");

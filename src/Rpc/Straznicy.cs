@@ -171,10 +171,10 @@ public sealed class WykonanieSta
             _straznik.Start(method.Name, deck, _zegarMs());
             try
             {
-                var resultat = method.Handler(parameters);
+                var rezultat = method.Handler(parameters);
                 // Every path calls Koniec, so the guard is cleared even when the handler throws.
                 ZapiszKoniec();
-                wynik(id, resultat);
+                wynik(id, rezultat);
             }
             catch (RpcException ex)
             {

@@ -193,7 +193,7 @@ internal static class Program
                     // Bindings without a key code or with a blank action are silently skipped; the
                     // reply count covers only the ones kept.
                     if (vk is { } v && !string.IsNullOrWhiteSpace(action))
-                        bindings.Add(new KeyBinding(v, action!));
+                        bindings.Add(new KeyBinding(v, action));
                 }
             }
             _input?.SetProfile(new DeviceProfile(deviceId, enabled, bindings));
@@ -225,7 +225,7 @@ internal static class Program
             var clazz = Win32.GetWindowClass(hwnd);
             // A valid handle may have been reused by another window after the show ended, so
             // anything that is not a show window class is reported as a finished show.
-            if (clazz != "screenClass")
+            if (clazz != ShowWindowFinder.SlideShowWindowClass)
             {
                 throw new RpcException(ErrorCodes.ShowNotRunning.Name,
                     ErrorCodes.ShowNotRunning.Value,
@@ -556,9 +556,8 @@ internal static class Program
             return new nint(long.Parse(s, System.Globalization.CultureInfo.InvariantCulture));
         }
 
-        var hex = s;
         // "0x1A2B" becomes 6699: the prefix is cut and the rest parsed as base 16.
-        return new nint(Convert.ToInt64(hex.Substring(2, hex.Length - 2), 16));
+        return new nint(Convert.ToInt64(s.Substring(2, s.Length - 2), 16));
     }
 
     private static int CurrentSlideOrZero(Deck deck) =>

@@ -145,7 +145,7 @@ public sealed class InputThread : IDisposable
         _hookThread = null;
         if (_window is not null)
         {
-            Win32.PostMessageW(_window.Hwnd, 0x0002, IntPtr.Zero, IntPtr.Zero);   // WM_DESTROY
+            Win32.PostMessageW(_window.Hwnd, Win32.WM_DESTROY, IntPtr.Zero, IntPtr.Zero);
             _window.Dispose();
             _window = null;
         }
@@ -217,15 +217,15 @@ public sealed class InputThread : IDisposable
         var now = _zegar.ElapsedMilliseconds;
         // Repeat example: a keydown at 1000 ms followed by the same key at 1050 ms gives 50 < 80,
         // so it is a repeat; at 1100 ms it gives 100, so it is a new press.
-        bool repeat = _ostatniKlawisz == virtualKey && _ostatnieUrzadzenie == "dev_injected"
+        bool repeat = _ostatniKlawisz == virtualKey && _ostatnieUrzadzenie == InputProfiles.PseudoDeviceId
                       && _ostatnieNacisniecieMs >= 0 && now - _ostatnieNacisniecieMs < AutorepeatMs;
-        _ostatniKlawisz = virtualKey; _ostatnieUrzadzenie = "dev_injected"; _ostatnieNacisniecieMs = now;
+        _ostatniKlawisz = virtualKey; _ostatnieUrzadzenie = InputProfiles.PseudoDeviceId; _ostatnieNacisniecieMs = now;
 
         Interlocked.Increment(ref _matchedEvents);
         EnsurePseudoDevice();
         _onEvent(new InputEvent
         {
-            DeviceId = "dev_injected",
+            DeviceId = InputProfiles.PseudoDeviceId,
             VirtualKey = virtualKey,
             ScanCode = 0,
             ButtonLabel = VirtualKeys.Label(virtualKey),
@@ -282,9 +282,9 @@ public sealed class InputThread : IDisposable
         // A handle with no readable name is attributed to the shared "dev_injected" pseudo-device.
         if (path is null)
         {
-            _handleCache[hDevice] = "dev_injected";
+            _handleCache[hDevice] = InputProfiles.PseudoDeviceId;
             EnsurePseudoDevice();
-            return "dev_injected";
+            return InputProfiles.PseudoDeviceId;
         }
 
         // Exact path match, ignoring case, comes first; sibling-hardware matching is only the
@@ -317,10 +317,10 @@ public sealed class InputThread : IDisposable
     {
         // Creates the pseudo-device once and raises the devices-changed notification only on that
         // first creation.
-        if (_devices.ContainsKey("dev_injected")) return;
-        _devices["dev_injected"] = new InputDeviceInfo
+        if (_devices.ContainsKey(InputProfiles.PseudoDeviceId)) return;
+        _devices[InputProfiles.PseudoDeviceId] = new InputDeviceInfo
         {
-            Identity = new DeviceIdentity { DeviceId = "dev_injected", DevicePath = string.Empty, IsPortIndependent = true },
+            Identity = new DeviceIdentity { DeviceId = InputProfiles.PseudoDeviceId, DevicePath = string.Empty, IsPortIndependent = true },
             LastSeenMs = _zegar.ElapsedMilliseconds,
         };
         _onDevicesChanged();

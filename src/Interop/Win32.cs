@@ -238,7 +238,7 @@ internal static class Win32
         return GetWindowTextW(hwnd, sb, sb.Capacity) > 0 ? sb.ToString() : "";
     }
 
-    public static uint GetExStyle(nint hwnd) => unchecked((uint)(long)GetWindowLongPtrW(hwnd, GWL_EXSTYLE));
+    public static uint GetExStyle(nint hwnd) => unchecked((uint)GetWindowLongPtrW(hwnd, GWL_EXSTYLE));
 
     [DllImport("user32.dll")]
     public static extern bool EnumDisplayMonitors(nint hdc, nint clip, MonitorEnumProc proc, nint data);

@@ -97,12 +97,13 @@ internal sealed class DeckManager
         _host.Ensure();
 
         var presentations = Com.Get(_host.App, "Presentations");
-        dynamic presentation;
+        object presentation;
         try
         {
-            // The flags are passed as -1 for true and 0 for false; the third argument is always 0.
+            // The third argument (Untitled) is always msoFalse.
             presentation = ComRetryPolicy.Execute(
-                () => Com.Call(presentations, "Open", full, readOnly ? -1 : 0, 0, withWindow ? -1 : 0)
+                () => Com.Call(presentations, "Open", full, readOnly ? MsoTriState.msoTrue : MsoTriState.msoFalse,
+                        MsoTriState.msoFalse, withWindow ? MsoTriState.msoTrue : MsoTriState.msoFalse)
                       ?? throw new InvalidOperationException("Presentations.Open zwróciło null."),
                 "Presentations.Open");
         }
@@ -331,7 +332,7 @@ internal sealed class DeckManager
             ["slideSize"] = deck.SlideWidth <= 0
                 ? null
                 : new JsonObject { ["width"] = deck.SlideWidth, ["height"] = deck.SlideHeight },
-            ["aspectRatio"] = deck.SlideWidth <= 0 ? null : (string)deck.AspectRatio,
+            ["aspectRatio"] = deck.SlideWidth <= 0 ? null : deck.AspectRatio,
             ["slideShow"] = slideShow,
             ["windowHandle"] = deck.ShowHwnd == IntPtr.Zero ? null : $"0x{deck.ShowHwnd.ToInt64():X}",
             ["sections"] = new JsonArray(),

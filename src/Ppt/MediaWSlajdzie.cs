@@ -115,9 +115,7 @@ internal static class MediaWSlajdzie
                     parameters: new JsonObject { ["deckId"] = deckId });
             }
 
-            // The name is copied into a local variable for the retry lambda.
-            var playerIndeks = film;
-            player = ComRetryPolicy.Execute(() => Com.GetOrCall(view, "Player", playerIndeks), "View.Player");
+            player = ComRetryPolicy.Execute(() => Com.GetOrCall(view, "Player", film), "View.Player");
             if (player is null)
             {
                 // bez playera nie ma sterowania

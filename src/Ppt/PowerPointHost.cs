@@ -110,7 +110,7 @@ internal sealed class PowerPointHost : IDisposable
             _app = Activator.CreateInstance(appType)
                 ?? throw new InvalidOperationException("Nie udało się utworzyć PowerPoint.Application.");
             // Visible ustawiane raz, przy tworzeniu.
-            ComRetryPolicy.Execute(() => Com.Set(_app, "Visible", -1), "app.Visible");
+            ComRetryPolicy.Execute(() => Com.Set(_app, "Visible", MsoTriState.msoTrue), "app.Visible");
             Version = ComRetryPolicy.Execute(() => Com.GetString(_app, "Version"), "app.Version");
         }
         catch (RpcException) { Status = PowerPointStatus.Unresponsive; Com.Release(_app); _app = null; throw; }

@@ -68,8 +68,8 @@ internal sealed class SlideShowController
             sentinel = new ShowWindowSentinel(
                 _finder,
                 options.MonitorEnumIndex >= 0
-                    ? (Action<nint>)ShowWindowSentinel.PushToBottom
-                    : (Action<nint>)ShowWindowSentinel.MoveOffscreen,
+                    ? ShowWindowSentinel.PushToBottom
+                    : ShowWindowSentinel.MoveOffscreen,
                 () => EventLog.MonotonicMs,
                 () => Thread.Sleep(1),
                 1);
@@ -89,8 +89,8 @@ internal sealed class SlideShowController
                     _ => 1
                 });
                 Com.Set(settings, "AdvanceMode", options.UseTimings ? 2 : 1);
-                Com.Set(settings, "LoopUntilStopped", options.Loop ? -1 : 0);
-                Com.Set(settings, "ShowPresenterView", 0);
+                Com.Set(settings, "LoopUntilStopped", options.Loop ? MsoTriState.msoTrue : MsoTriState.msoFalse);
+                Com.Set(settings, "ShowPresenterView", MsoTriState.msoFalse);
                 Com.Set(settings, "RangeType", 1);
             }, "SlideShowSettings.*");
 
@@ -100,8 +100,8 @@ internal sealed class SlideShowController
             {
                 ComRetryPolicy.Execute(() =>
                 {
-                    // Marking the presentation as saved with -1 (COM true) before Run.
-                    Com.Set(deck.Presentation, "Saved", -1);
+                    // Marking the presentation as saved before Run.
+                    Com.Set(deck.Presentation, "Saved", MsoTriState.msoTrue);
                 }, "Presentation.Saved");
             }
             catch (Exception e)
@@ -209,7 +209,7 @@ internal sealed class SlideShowController
         var view = GetView(deck);
         try
         {
-            ComRetryPolicy.Execute(() => Com.Call(view, "GotoSlide", slide, resetBuilds ? -1 : 0), "View.GotoSlide");
+            ComRetryPolicy.Execute(() => Com.Call(view, "GotoSlide", slide, resetBuilds ? MsoTriState.msoTrue : MsoTriState.msoFalse), "View.GotoSlide");
             // The position is read back instead of returning the requested slide, as the returned
             // number is the one the show actually reports.
             return ComRetryPolicy.Execute(() => Com.GetInt(view, "CurrentShowPosition"), "View.CurrentShowPosition");
@@ -227,7 +227,7 @@ internal sealed class SlideShowController
             // In "slide" mode the remaining builds on the current slide are skipped; on the last
             // slide it falls back to Next.
             if (mode == "slide" && before < deck.SlideCount)
-                ComRetryPolicy.Execute(() => Com.Call(view, "GotoSlide", before + 1, -1),
+                ComRetryPolicy.Execute(() => Com.Call(view, "GotoSlide", before + 1, MsoTriState.msoTrue),
                     "View.GotoSlide");
             else
                 ComRetryPolicy.Execute(() => Com.Call(view, "Next"), "View.Next");
@@ -249,7 +249,7 @@ internal sealed class SlideShowController
             // Mirrors Next: in "slide" mode it jumps a whole slide, and on slide 1 it falls back
             // to Previous.
             if (mode == "slide" && before > 1)
-                ComRetryPolicy.Execute(() => Com.Call(view, "GotoSlide", before - 1, -1),
+                ComRetryPolicy.Execute(() => Com.Call(view, "GotoSlide", before - 1, MsoTriState.msoTrue),
                     "View.GotoSlide");
             else
                 ComRetryPolicy.Execute(() => Com.Call(view, "Previous"), "View.Previous");

@@ -66,9 +66,9 @@ internal static class PreflightService
         };
         // Example: 4:3 gives 1.333, which lands here as ASPECT_NARROW, while 16:9 gives 1.778 and
         // 16:10 gives 1.6, and both produce no finding.
-        if (r < 1.2) return [new Finding("aspectRatio", "ERROR", "ASPECT_PORTRAIT", p)];   // format pionowy
+        if (r < PionLubKwadrat) return [new Finding("aspectRatio", "ERROR", "ASPECT_PORTRAIT", p)];   // format pionowy
         if (r < 1.55) return [new Finding("aspectRatio", "WARNING", "ASPECT_NARROW", p)];   // 4:3, 1.2:1, 1.4:1
-        if (r > 1.85) return [new Finding("aspectRatio", "WARNING", "ASPECT_WIDE", p)];    // superszeroki >16:9
+        if (r > BardzoSzerokie) return [new Finding("aspectRatio", "WARNING", "ASPECT_WIDE", p)];    // superszeroki >16:9
         return [];                                                                          // 16:9 / 16:10
     }
 
@@ -92,7 +92,7 @@ internal static class PreflightService
             {
                 ["fontName"] = nazwa,
                 ["slides"] = new System.Text.Json.Nodes.JsonArray([.. slajdy.Select(s =>
-                    (System.Text.Json.Nodes.JsonNode?)System.Text.Json.Nodes.JsonValue.Create(s))])
+                    System.Text.Json.Nodes.JsonValue.Create(s))])
             }));
         }
         // Theme fonts are reported after per-slide fonts and keep their source order.
@@ -153,7 +153,7 @@ internal static class PreflightService
             lista.Add(new Finding("animations", "WARNING", "AUTO_ADVANCE", new System.Text.Json.Nodes.JsonObject
             {
                 ["slides"] = new System.Text.Json.Nodes.JsonArray([.. f.AutoAdvanceSlides.Select(s =>
-                    (System.Text.Json.Nodes.JsonNode?)System.Text.Json.Nodes.JsonValue.Create(s))])
+                    System.Text.Json.Nodes.JsonValue.Create(s))])
             }));
         // The comparison is strict, so exactly 150 steps pass and 151 warn.
         if (f.ClickSteps > ProgKrokowAnimacji)
@@ -236,10 +236,10 @@ internal static class PreflightService
     /// The ranges leave gaps (1.2 to 1.28, 1.45 to 1.55, above 1.85) that fall through to "inne".
     /// </summary>
     private static string Etykieta(double r) =>
-        r >= 1.7 && r <= 1.85 ? "16:9" :
-        r >= 1.55 && r < 1.7 ? "16:10" :
+        r >= Szerokie && r <= BardzoSzerokie ? "16:9" :
+        r >= 1.55 && r < Szerokie ? "16:10" :
         r >= 1.28 && r < 1.45 ? "4:3" :
-        r < 1.2 ? "pion" : "inne";
+        r < PionLubKwadrat ? "pion" : "inne";
 
     private static string OpisProporcji(PreflightFacts f) =>
         f.SlideWidthEmu > 0 && f.SlideHeightEmu > 0 ? Etykieta((double)f.SlideWidthEmu / f.SlideHeightEmu) : "?";

@@ -29,7 +29,7 @@ public static class JsonRpc {
     /// Odpowiedz bledu; <c>id</c> jest <c>null</c>, gdy identyfikatora zadania nie ma.
     public static JsonObject Error(long? id, RpcException error) => new() {
         ["jsonrpc"] = Version,
-        ["id"] = id is null ? null : JsonValue.Create(id.Value),
+        ["id"] = id,
         ["error"] = new JsonObject {
             ["code"] = error.NumericCode,
             ["message"] = error.Code,

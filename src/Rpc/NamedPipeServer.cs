@@ -54,7 +54,7 @@ public sealed class NamedPipeServer : IAsyncDisposable
             outBufferSize: 64 * 1024,
             pipeSecurity: security);
 
-        EventLog.Info("PIPE_LISTENING", $"{FullName}");
+        EventLog.Info("PIPE_LISTENING", FullName);
         await _pipe.WaitForConnectionAsync(_cts.Token).ConfigureAwait(false);
         EventLog.Info("PIPE_CONNECTED", "host podłączony");
 

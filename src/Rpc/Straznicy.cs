@@ -193,7 +193,6 @@ public sealed class WykonanieSta
 
     private void ZapiszKoniec()
     {
-        var linia = _straznik.Koniec(_zegarMs());
-        if (linia is StraznikSta.Linia l) _zapisz(l);
+        if (_straznik.Koniec(_zegarMs()) is StraznikSta.Linia l) _zapisz(l);
     }
 }

@@ -105,7 +105,7 @@ internal sealed class JxaWorker : IDisposable
         ErrorCodes.PowerPointUnresponsive.Name,
         ErrorCodes.PowerPointUnresponsive.Value,
         $"{opis} ({limit.TotalMilliseconds:F0} ms)",
-        transient: true,
+        retryable: true,
         new JsonObject { ["limitMs"] = limit.TotalMilliseconds });
 
     private void UpewnijSie()
@@ -164,7 +164,7 @@ internal sealed class JxaWorker : IDisposable
                 ErrorCodes.PowerPointUnavailable.Name,
                 ErrorCodes.PowerPointUnavailable.Value,
                 "Proces JXA nie zgłosił gotowości w 10 s.",
-                transient: true);
+                retryable: true);
         }
 
         // Published only after the ready line, so no command is written to a process that is still

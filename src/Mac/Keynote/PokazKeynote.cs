@@ -67,17 +67,14 @@ internal sealed class PokazKeynote(
         // Hall order: the requested display, then the last hall, then the first non-main screen.
         var sala = displayId ?? _sala ?? Ekrany.NieGlowny();
         var granice = sala is { } s ? Ekrany.Granice(s) : null;
-        uint opetor;
         // Starting needs the hall's bounds and a different display for the operator; otherwise
         // MonitorNotFound is thrown.
-        if (sala is not { } zrodla || granice is not { } s2 || Ekrany.Inny(zrodla) is not { } inne)
+        if (sala is not { } idSali || granice is null || Ekrany.Inny(idSali) is not { } idOperatora)
         {
             throw new RpcException(ErrorCodes.MonitorNotFound.Name, ErrorCodes.MonitorNotFound.Value,
                 "Keynote potrzebuje monitora sali innego niż monitor operatora.", false,
                 new JsonObject { ["monitor"] = monitor, ["displayId"] = displayId, ["platform"] = "macos" }, null);
         }
-
-        opetor = inne;
 
         var sw = Stopwatch.StartNew();
 
@@ -93,7 +90,7 @@ internal sealed class PokazKeynote(
         // Monitor settings are applied only after the previous show stops, and before the start
         // script runs, because the player goes full screen by itself.
         CzekajAzNicNieGra();
-        _monitor.Ustaw(sala.Value, opetor);
+        _monitor.Ustaw(sala.Value, idOperatora);
         _monitor.UstawTrybOkna(); // odtwarzanie samo wchodzi na pełny ekran na wybranym monitorze
 
         Ok(SkryptyKeynote.Start(deck.Nazwa, start), "runSlideShow", 60);

@@ -116,8 +116,7 @@ internal sealed class MiniaturyMac : IDisposable
     public (Zadanie zadanie, bool cacheHit) Zlec(DeckMac deck, int w, int h, string format,
         string? priorytet, bool useCache)
     {
-        string katalogCache = _katalogCache;
-        string cacheDir = Path.Combine(katalogCache,
+        string cacheDir = Path.Combine(_katalogCache,
             $"{deck.FileHash.Replace("sha256:", string.Empty)}_{w}x{h}.{format}");
         IReadOnlyList<bool>? ukryte = deck.Slajdy.Count > 0 ? [.. deck.Slajdy.Select(s => s.Ukryty)] : null;
         int liczba = ukryte?.Count ?? deck.SlideCount;
@@ -301,10 +300,10 @@ internal sealed class MiniaturyMac : IDisposable
             return null;
 
         bool keynote = z.Aplikacja == AplikacjaMac.Keynote;
-        ZdrowieMac worker = keynote
+        ZdrowieMac zdrowie = keynote
             ? _zdrowieKeynote ?? throw new InvalidOperationException("Keynote nie jest podpięty")
             : _zdrowie;
-        worker.Wymagaj();
+        zdrowie.Wymagaj();
 
         string katalog = keynote ? KatalogPdfKeynote : _katalogPdf;
         Directory.CreateDirectory(katalog);
@@ -317,7 +316,7 @@ internal sealed class MiniaturyMac : IDisposable
 
         WynikJxa wynik = _jxa.Wykonaj(skrypt, TimeSpan.FromSeconds(300));
         if (!wynik.Ok)
-            throw worker.Przetlumacz(wynik, "exportThumbnails");
+            throw zdrowie.Przetlumacz(wynik, "exportThumbnails");
         if (!File.Exists(cel))
             throw new IOException("PowerPoint nie zapisał " + cel + ".");
 

@@ -39,7 +39,7 @@ internal sealed class RogOkna(ZdrowieMac zdrowie, DeckiMac decki)
 
         // A running show in any deck switches every candidate to push-back mode, not only the deck
         // that is showing.
-        bool bliskoKrawedzi = decki.Wszystkie.Any(d => d.ShowRunning);
+        bool trwaPokaz = decki.Wszystkie.Any(d => d.ShowRunning);
         List<OknoAx> okna = Ax.Okna(pid);
         try
         {
@@ -55,7 +55,7 @@ internal sealed class RogOkna(ZdrowieMac zdrowie, DeckiMac decki)
                 }
 
                 List<OknoAx> widoczne = [.. moje.Where(o => !Zminimalizowane(o.Element))];
-                if (bliskoKrawedzi)
+                if (trwaPokaz)
                 {
                     // During a show the confirmation count restarts, so the Dock check only counts
                     // checks made outside a show.
@@ -65,7 +65,7 @@ internal sealed class RogOkna(ZdrowieMac zdrowie, DeckiMac decki)
                     foreach (OknoAx o in widoczne.Where(o => Pozycja(o.Element).Item1 >= 0))
                     {
                         UstawRozmiar(o.Element, 200, 120);
-                        Przesun(o.Element, -6000, 100000);
+                        Przesun(o.Element, OknaPokazu.PozaEkranem, 100000);
                         EventLog.Info("DOC_WINDOW_CORNERED",
                             $"{deck.DeckId}: okno edycji przywrócone przez PowerPointa — z powrotem w róg");
                     }

@@ -9,9 +9,9 @@ internal sealed record AplikacjaMac(string Kod, string Nazwa, string Plik, strin
     /// Plik identifies the process executable, and Pakiet is the bundle identifier. Wersja is a
     /// delegate and is evaluated only when called.
     /// </summary>
-    public static readonly AplikacjaMac PowerPoint = new("powerpoint", "PowerPoint", "/Microsoft PowerPoint.app/Contents/MacOS/Microsoft PowerPoint",
+    public static readonly AplikacjaMac PowerPoint = new("powerpoint", "PowerPoint", Okna.Procesy.PowerPoint,
         "com.microsoft.Powerpoint", SkryptyPpt.Wersja);
 
-    public static readonly AplikacjaMac Keynote = new("keynote", "Keynote", "/Keynote.app/Contents/MacOS/Keynote",
+    public static readonly AplikacjaMac Keynote = new("keynote", "Keynote", Okna.Procesy.Keynote,
         "com.apple.iWork.Keynote", Mac.Keynote.SkryptyKeynote.Wersja);
 }

@@ -297,7 +297,7 @@ internal sealed partial class DeckiMac
                     {
                         // mały rozmiar + daleko za ekran
                         Okna.Ax.UstawRozmiar(o.Element, 200, 120);
-                        Okna.Ax.Przesun(o.Element, -6000, 100000);
+                        Okna.Ax.Przesun(o.Element, Okna.OknaPokazu.PozaEkranem, 100000);
                     }
                 }
 

@@ -15,7 +15,7 @@ namespace Welnerex.PPTBridge.Mac.Ppt;
 /// <summary>
 /// Pokaz slajdów PowerPointa na Macu przez JXA.
 ///
-/// `Start` uruchamia pokaz (`kiosk` tylko przy więcej niż jednym ekranie). Na drugim ekranie
+/// `Start` uruchamia pokaz (widok prezentera tylko przy więcej niż jednym ekranie). Na drugim ekranie
 /// widok prezentera jest odsuwany przez dostępność (AX), a pokaz stawiany na monitorze sali.
 /// Na jednym ekranie pokaz odsuwa się poza widoczny ekran, dopóki nie wejdzie na antenę.
 /// </summary>
@@ -84,8 +84,8 @@ internal sealed class PokazMac
         var poprzednikNaWierzchu = NaWierzchu;
         var jedenEkran = Ekrany.JedenEkran();
 
-        // Kiosk mode only with more than one screen. Starting gets 60 s instead of the default 30.
-        var odpowiedz = Ok(SkryptyPpt.Start(deck.Nazwa, Math.Max(1, odSlajdu), kiosk: !jedenEkran),
+        // The presenter view only with more than one screen. Starting gets 60 s instead of the default 30.
+        Ok(SkryptyPpt.Start(deck.Nazwa, Math.Max(1, odSlajdu), prezenter: !jedenEkran),
             "runSlideShow", sekundy: 60);
         // The window rectangle must be known before the presenter view can be moved or the show
         // shifted.
@@ -115,7 +115,7 @@ internal sealed class PokazMac
 
             throw new RpcException(ErrorCodes.MonitorNotFound.Name, ErrorCodes.MonitorNotFound.Value,
                 "PowerPoint na Macu stawia pokaz tylko na monitorze niegłównym — drugiego monitora nie ma.",
-                data: new JsonObject { ["monitor"] = monitor, ["platform"] = "macos" });
+                parameters: new JsonObject { ["monitor"] = monitor, ["platform"] = "macos" });
         }
 
         // Must be set before PostawNaSali, which reads it.
@@ -189,8 +189,8 @@ internal sealed class PokazMac
         if (_zdrowie.Pid is not { } pid || deck.OknoPokazu is not { } pokaz) return false;
 
         // Okna wchodzą asynchronicznie, więc lista jest pobierana kilka razy w oknie trzech sekund.
-        for (var deadline = Stopwatch.StartNew();
-             deadline.Elapsed < TimeSpan.FromSeconds(3);
+        for (var sw = Stopwatch.StartNew();
+             sw.Elapsed < TimeSpan.FromSeconds(3);
              Thread.Sleep(50))
         {
             var okna = Ax.Okna(pid);
@@ -201,10 +201,10 @@ internal sealed class PokazMac
                 {
                     // A presenter view that is already off screen counts as success.
                     if (OknaPokazu.PozaEkranami(prz)) return true;
-                    if (Ax.Przesun(prz.Element, -6000, 0))
+                    if (Ax.Przesun(prz.Element, OknaPokazu.PozaEkranem, 0))
                     {
                         EventLog.Info("PRESENTER_MOVED",
-                            $"{deck.DeckId} po {deadline.ElapsedMilliseconds} ms");
+                            $"{deck.DeckId} po {sw.ElapsedMilliseconds} ms");
                         return true;
                     }
                 }
@@ -291,10 +291,10 @@ internal sealed class PokazMac
 
     private static void OdsunPokaz(DeckMac deck)
     {
-        // Only X changes, to -6000. PokazOdsuniety is set only on success, so PrzywrocPokaz moves
+        // Only X changes, to PozaEkranem. PokazOdsuniety is set only on success, so PrzywrocPokaz moves
         // back only a window that was actually moved.
         if (deck is { OknoPokazuAx: not default(IntPtr), OknoPokazu: { } pokaz } &&
-            Ax.Przesun(deck.OknoPokazuAx, -6000, pokaz.Y))
+            Ax.Przesun(deck.OknoPokazuAx, OknaPokazu.PozaEkranem, pokaz.Y))
         {
             deck.PokazOdsuniety = true;
             return;
@@ -565,7 +565,7 @@ internal sealed class PokazMac
 
         var noweId = $"show_{++_numer:D3}";
         var jedenEkran = Ekrany.JedenEkran();
-        Ok(SkryptyPpt.Start(deck.Nazwa, slajd, kiosk: !jedenEkran), "gotoSlide", sekundy: 60);
+        Ok(SkryptyPpt.Start(deck.Nazwa, slajd, prezenter: !jedenEkran), "gotoSlide", sekundy: 60);
         deck.OknoPokazu = CzekajNaOkno(deck);
         if (jedenEkran)
         {
@@ -608,14 +608,14 @@ internal sealed class PokazMac
     {
         if (deck.JestKeynote) return KeynoteDla(deck).Odczyt(deck);
         // Numer slajdu i czerń przychodzą w jednym napisie, rozdzielone znakiem „|”.
-        var linie = Ok(SkryptyPpt.Stan(deck.Nazwa), "getState").Wynik.Split('|');
+        var czesci = Ok(SkryptyPpt.Stan(deck.Nazwa), "getState").Wynik.Split('|');
         // A missing, unparsable or sub-1 slide number means no show is running.
-        if (!int.TryParse(linie.ElementAtOrDefault(0), out var slajd) || slajd < 1)
+        if (!int.TryParse(czesci.ElementAtOrDefault(0), out var slajd) || slajd < 1)
             throw new RpcException(ErrorCodes.ShowNotRunning.Name, ErrorCodes.ShowNotRunning.Value,
                 "getState: pokaz " + deck.DeckId + " nie działa.");
         // IdSlajdu is 0 when the deck has no such slide. Black screen is reported when the second
         // field contains "black".
-        return new Stan(slajd, deck.Slajd(slajd)?.Id ?? 0, linie.ElementAtOrDefault(1)?.Contains("black") ?? false);
+        return new Stan(slajd, deck.Slajd(slajd)?.Id ?? 0, czesci.ElementAtOrDefault(1)?.Contains("black") ?? false);
     }
 
     /// <summary>Bieżący numer slajdu; <c>zniknal</c> mówi, że pokaz nie działa.</summary>
@@ -675,7 +675,7 @@ internal sealed class PokazMac
 
     private static RpcException PozaZakresem(DeckMac deck, int slajd) =>
         new(ErrorCodes.SlideOutOfRange.Name, ErrorCodes.SlideOutOfRange.Value, $"Slajd {slajd} poza zakresem 1–{deck.SlideCount}.",
-            data: new JsonObject { ["slide"] = slajd, ["slideCount"] = deck.SlideCount });
+            parameters: new JsonObject { ["slide"] = slajd, ["slideCount"] = deck.SlideCount });
 
     public sealed record Wynik(string ShowId, JsonObject Placement, double RunDurationMs);
 

@@ -176,20 +176,20 @@ internal sealed class ZdrowieMac : IDisposable
             var tablica = new JsonArray(zablokowane.Select(t => (JsonNode?)JsonValue.Create(t)).ToArray());
             return new RpcException(ErrorCodes.PowerPointDialogBlocking.Name, ErrorCodes.PowerPointDialogBlocking.Value,
                 $"{operacja}: okno PowerPointa blokuje skrypt: {string.Join(", ", zablokowane)}", retryable: true,
-                details: new JsonObject { ["windows"] = tablica, ["appleScriptError"] = w.Numer });
+                parameters: new JsonObject { ["windows"] = tablica, ["appleScriptError"] = w.Numer });
         }
         return w.Numer switch
         {
             -32192 or -10006 or -9074 or -128 =>
                 new RpcException(ErrorCodes.PowerPointUnavailable.Name, ErrorCodes.PowerPointUnavailable.Value,
                     $"{operacja}: PowerPoint odmówił ({w.Numer}): {w.Blad}", retryable: true,
-                    details: new JsonObject { ["appleScriptError"] = w.Numer, ["hint"] = "officeLicenseOrDialog" }),
+                    parameters: new JsonObject { ["appleScriptError"] = w.Numer, ["hint"] = "officeLicenseOrDialog" }),
             -1712 =>
                 new RpcException(ErrorCodes.PowerPointUnresponsive.Name, ErrorCodes.PowerPointUnresponsive.Value,
                     $"{operacja}: {w.Blad}", retryable: true),
             _ => new RpcException(ErrorCodes.InternalError.Name, ErrorCodes.InternalError.Value,
                 $"{operacja}: AppleScript {w.Numer}: {w.Blad}",
-                details: new JsonObject { ["appleScriptError"] = w.Numer }),
+                parameters: new JsonObject { ["appleScriptError"] = w.Numer }),
         };
     }
 

@@ -20,7 +20,7 @@ public sealed class JsonRpcDispatcher
     public RpcMethod? Find(string method) => _methods.TryGetValue(method, out var m) ? m : null;
     public IReadOnlyCollection<string> MethodNames => _methods.Keys;
 
-    /// <summary>Parsuje linię ramki na obiekt. Błąd ⇒ <see cref="RpcException"/> (ParseError/InvalidRequest).</summary>
+    /// <summary>Parsuje linię ramki na obiekt. Błąd ⇒ <see cref="RpcException"/> (ParseError/InvalidRequest/InvalidParams).</summary>
     public static ParsedRequest Parse(string line)
     {
         JsonObject root;

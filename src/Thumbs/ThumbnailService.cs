@@ -16,7 +16,7 @@ namespace Welnerex.PPTBridge.Thumbs;
 internal sealed class ThumbnailService
 {
     /// <summary>
-    /// Jobs are never removed, so both maps grow by one entry per request for the life of the
+    /// Jobs are never removed, so this map grows by one entry per new job for the life of the
     /// service.
     /// </summary>
     private readonly Dictionary<string, Job> _jobs = new(StringComparer.Ordinal);
